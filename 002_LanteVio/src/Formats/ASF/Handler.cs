@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace LanteVio.Formats.ASF
+{
+    /// <summary>
+    /// Opens ASF streams.
+    /// </summary>
+    public static class Handler
+    {
+        /// <summary>
+        /// Try to read the next item in the stream.
+        /// </summary>
+        /// <param name="stream"></param>
+        /// <returns>One of 'ASF.Items', or null if no recognized item could be found.</returns>
+        public static Item ReadNextItem(Stream stream)
+        {
+            BinaryReader reader = new BinaryReader(stream);
+            byte[] guidBytes = reader.ReadBytes(16);
+            if (guidBytes.Length != 16)
+            {
+                return null;
+            }
+            Guid guid = new Guid(guidBytes);
+            ulong size = reader.ReadUInt64();
+
+            byte[] data = reader.ReadBytes((int)size - 24);
+            if (data.Length != (int)size - 24)
+            {
+                throw new System.IO.InvalidDataException();
+            }
+
+            if (guid == Guids.Header)
+            {
+                return new Header(data);
+            }
+            if (guid == Guids.Data)
+            {
+                return new Data(data);
+            }
+            if (guid == Guids.SimpleIndex)
+            {
+                return new SimpleIndex(data);
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Get all items in the stream.
+        /// </summary>
+        /// <param name="stream"></param>
+        /// <returns></returns>
+        public static List<Item> GetItems(Stream stream)
+        {
+            List<Item> items = new List<Item>();
+            while(true)
+            {
+                Item item = ReadNextItem(stream);
+                if (item == null)
+                {
+                    return items;
+                }
+                items.Add(item);
+            }
+        }
+    }
+}

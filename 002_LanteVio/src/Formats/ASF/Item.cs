@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace LanteVio.Formats.ASF
+{
+    public abstract class Item
+    {
+        public abstract void WriteToStream(Stream stream);
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace LanteVio.Protocols.SIP
+{
+    public class SIPMessageException : System.ApplicationException
+    {
+        public SIPMessageException()
+        {
+        }
+    }
+
+}
