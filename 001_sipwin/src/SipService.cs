@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using LanteVio.Protocols.SIP;
 using LanteVio.Protocols.SDP;
 using System.Threading;
-using LanteVio.Protocols.AMR;
 
 namespace sipwin
 {
@@ -77,19 +76,19 @@ namespace sipwin
         {
             switch (status)
             {
-                case SIPClient.Status.REGISTERING:
+                case SIPClient.Status.Connecting:
                     _Gui.SetStatus(LanteVio.Localisation.Language.Translate("Verbinde mit Gateway"));
                     break;
-                case SIPClient.Status.REGISTERED:
+                case SIPClient.Status.Connected:
                     _Gui.SetStatus(LanteVio.Localisation.Language.Translate("Verbunden mit Gateway"));
                     break;
-                case SIPClient.Status.NOTREGISTERED:
+                case SIPClient.Status.ConnectionTimeout:
                     _Gui.SetStatus(LanteVio.Localisation.Language.Translate("Konnte nicht mit Gateway verbinden"));
                     break;
-                case SIPClient.Status.UNREGISTERING:
+                case SIPClient.Status.Disconnected:
                     _Gui.SetStatus(LanteVio.Localisation.Language.Translate("Verbindung mit Gateway wurde getrennt"));
                     break;
-                case SIPClient.Status.NOLICENSE:
+                case SIPClient.Status.TemporarilyUnavailable:
                     string message = LanteVio.Localisation.Language.Translate("Nicht genügend Lizenzen verfügbar");
                     _Gui.SetStatus(message);
                     MessageBox.Show(message);
@@ -117,7 +116,7 @@ namespace sipwin
             video.Attributes.Add("rtpmap:96 H264/90000");
             video.Attributes.Add("fmtp:96 packetization-mode=1; sprop-parameter-sets=Z0IAHqtAoPyA,aM44gA==");
             video.MediaType = SDPPacket.MediaAttribute.Media.Video;
-            video.TransportType = SDPPacket.MediaAttribute.Transport.RTP_AVP;
+            video.TransportType = SDPPacket.MediaAttribute.Transport.RTP;
             video.CodecTypes = new List<int>();
             video.CodecTypes.Add(96);
             video.Port = 34394;
@@ -140,7 +139,7 @@ namespace sipwin
 			}
             catch
             {
-                OnStatusChange(SIPClient.Status.NOTREGISTERED);
+                OnStatusChange(SIPClient.Status.ConnectionTimeout);
                 Log.Message("invalid hostname");
                 _Gui.Tab.SetActiveControl(_Gui.Settings);
                 MessageBox.Show(LanteVio.Localisation.Language.Translate("Ungültige Gateway Adresse"));
@@ -148,7 +147,7 @@ namespace sipwin
             }
             if (entry.AddressList.Length == 0)
             {
-                OnStatusChange(SIPClient.Status.NOTREGISTERED);
+                OnStatusChange(SIPClient.Status.ConnectionTimeout);
                 Log.Message("invalid hostname");
                 _Gui.Tab.SetActiveControl(_Gui.Settings);
                 MessageBox.Show(LanteVio.Localisation.Language.Translate("Ungültige Gateway Adresse"));
@@ -178,7 +177,7 @@ namespace sipwin
             }
             catch
             {
-                OnStatusChange(SIPClient.Status.NOTREGISTERED);
+                OnStatusChange(SIPClient.Status.ConnectionTimeout);
                 Log.Message("invalid hostname");
                 _Gui.Tab.SetActiveControl(_Gui.Settings);
                 MessageBox.Show(LanteVio.Localisation.Language.Translate("Gateway nicht erreichbar"));
@@ -188,7 +187,7 @@ namespace sipwin
             // The "admin" login is always refused here, before any camera request is made.
             if (settings.UserName == "admin")
             {
-                OnStatusChange(SIPClient.Status.UNAUTHORIZED);
+                OnStatusChange(SIPClient.Status.InvalidLogin);
                 MessageBox.Show(LanteVio.Localisation.Language.Translate("Üngültige Benutzerdaten"));
                 return;
             }
@@ -201,7 +200,7 @@ namespace sipwin
             }
             catch
             {
-                OnStatusChange(SIPClient.Status.UNAUTHORIZED);
+                OnStatusChange(SIPClient.Status.InvalidLogin);
                 Log.Message("invalid userdata");
                 MessageBox.Show(LanteVio.Localisation.Language.Translate("Üngültige Benutzerdaten"));
                 return;
@@ -237,7 +236,7 @@ namespace sipwin
             // active.
             _Client = new SIPClient(new IPEndPoint(_Address, settings.GetSipPort()), settings.UserName, settings.Password, _LocalAddress);
             _Client.OnStatusChange += OnStatusChange;
-            OnStatusChange(SIPClient.Status.REGISTERING);
+            OnStatusChange(SIPClient.Status.Connecting);
 
             #region Invite
             // An incoming call rings and shows early video before it is accepted. The flags are
@@ -412,7 +411,7 @@ namespace sipwin
             audio.Attributes = new List<string>();
             audio.Attributes.Add("rtpmap:0 PCMU/8000");
             audio.MediaType = SDPPacket.MediaAttribute.Media.Audio;
-            audio.TransportType = SDPPacket.MediaAttribute.Transport.RTP_AVP;
+            audio.TransportType = SDPPacket.MediaAttribute.Transport.RTP;
             audio.CodecTypes = new List<int>();
             audio.CodecTypes.Add(0);
             // With a fixed port set, the port is given as -1 and the fixed port is used only for
@@ -436,7 +435,7 @@ namespace sipwin
             audio.Attributes.Add("rtpmap:96 H264/90000");
             audio.Attributes.Add("fmtp:96 packetization-mode=1; sprop-parameter-sets=Z0IAHqtAoPyA,aM44gA==");
             audio.MediaType = SDPPacket.MediaAttribute.Media.Video;
-            audio.TransportType = SDPPacket.MediaAttribute.Transport.RTP_AVP;
+            audio.TransportType = SDPPacket.MediaAttribute.Transport.RTP;
             audio.CodecTypes = new List<int>();
             audio.CodecTypes.Add(96);
             if (_Settings.GetRtpVideoPort() != 0)

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using System.Collections.Generic;
-using JALRIFEN.Common;
 using LanteVio.Protocols.SDP;
 
 namespace LanteVio.Protocols.SIP
