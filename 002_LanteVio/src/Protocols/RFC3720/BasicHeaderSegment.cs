@@ -148,7 +148,7 @@ namespace LanteVio.Protocols.RFC3720
 		public static BasicHeaderSegment FromStream(Stream stream)
 		{
 			byte[] bhs = new byte[bhsLength];
-			if (stream.Read(bhs, 0, bhsLength) < bhsLength) return null;
+			if (!Read(stream, bhs)) return null;
 
 			bool immediateDelivery = ((bhs[0] & 0x40) == 0x40);
 			byte opcode = (byte) (bhs[0] & 0x3F);
@@ -172,14 +172,14 @@ namespace LanteVio.Protocols.RFC3720
 			Buffer.BlockCopy(bhs, 20, opcodeData3, 0, 28);
 
 			byte[] readTotalAHSLength = new byte[totalAHSLength * 4];
-			if (readTotalAHSLength.Length > 0) InvalidCommandException.Throw(stream.Read(readTotalAHSLength, 0, readTotalAHSLength.Length) < readTotalAHSLength.Length);
+			if (readTotalAHSLength.Length > 0) InvalidCommandException.Throw(!Read(stream, readTotalAHSLength));
 
 			byte[] dataSegment = new byte[dataSegmentLength];
 			if (dataSegment.Length > 0) {
 				InvalidCommandException.Throw(!Read(stream, dataSegment));
 			}
 			if (dataSegmentLength % 4 != 0) { //pad the data
-				InvalidCommandException.Throw(stream.Read(new byte[4], 0, 4 - ((int) dataSegmentLength % 4)) < 4 - (dataSegmentLength % 4));
+				InvalidCommandException.Throw(!Read(stream, new byte[4 - ((int) dataSegmentLength % 4)]));
 			}
 			InvalidCommandException.Throw(!Enum.IsDefined(typeof(Opcode), (Opcode) opcode));
 			Info info = new Info(immediateDelivery, final, initiatorTaskTag);

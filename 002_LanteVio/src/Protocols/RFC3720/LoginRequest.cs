@@ -18,8 +18,8 @@ namespace LanteVio.Protocols.RFC3720
 		public LoginRequest(Info info, byte[] opcodeData1, byte[] opcodeData2, byte[] opcodeData3, byte[] dataSegment) : base(info, opcodeData3, dataSegment)
 		{
 			//0         C       T       Reserved        CSG     NSG
-			//1     Version-min
-			//2     Version-max
+			//1     Version-max
+			//2     Version-min
 			//3     TotalAHSLength
 			//4     DataSegmentLength
 			//5     DataSegmentLength
@@ -42,8 +42,8 @@ namespace LanteVio.Protocols.RFC3720
 			InvalidCommandException.Throw(!Enum.IsDefined(typeof(Enums.Stage), (Enums.Stage) nextStage));
 			_CurrentStage = (Enums.Stage) currentStage;
 			_NextStage = (Enums.Stage) nextStage;
-			_VersionMin = opcodeData1[1];
-			_VersionMax = opcodeData1[2];
+			_VersionMax = opcodeData1[1];
+			_VersionMin = opcodeData1[2];
 			_ISID = BitConverter.ToUInt64(new byte[] { opcodeData2[5], opcodeData2[4], opcodeData2[3], opcodeData2[2], opcodeData2[1], opcodeData2[0], 0, 0 }, 0);
 			_TSIH = BitConverter.ToUInt16(new byte[] { opcodeData2[7], opcodeData2[6] }, 0);
 			_CID = BitConverter.ToUInt16(new byte[] { opcodeData3[1], opcodeData3[0] }, 0);
@@ -64,8 +64,8 @@ namespace LanteVio.Protocols.RFC3720
 		{
 			byte[] opcodeData1 = new byte[3];
 			opcodeData1[0] = (byte) ((_Continue ? 0x40 : 0) | ((byte) _NextStage & 0x3) | ((((byte) _CurrentStage) & 0x3) << 2));
-			opcodeData1[1] = _VersionMin;
-			opcodeData1[2] = _VersionMax;
+			opcodeData1[1] = _VersionMax;
+			opcodeData1[2] = _VersionMin;
 			return opcodeData1;
 		}
 		protected override byte[] GetOpcodeData2()
