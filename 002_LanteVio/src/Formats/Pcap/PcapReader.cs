@@ -24,7 +24,7 @@ namespace LanteVio.Formats.Pcap
 
         static PcapReader()
         {
-            DateTime baseTime = new DateTime(1970, 1, 1);
+            DateTime baseTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             UnixTime = baseTime.ToUniversalTime();
         }
 

@@ -71,7 +71,7 @@ namespace LanteVio.Protocols.DHCP
                 index += 2 + length;
                 switch (extensionType)
                 {
-                    case ExtensionType.DHCP_Message:
+                    case ExtensionType.DHCP_Msg_Type:
                         MessageType = new MessageType(data);
                         break;
                     case ExtensionType.DHCP_Max_Msg_Size:

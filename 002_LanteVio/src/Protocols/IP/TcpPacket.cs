@@ -18,8 +18,7 @@ namespace LanteVio.Protocols.IP
 
         public static TcpPacket FromByte(byte[] data)
         {
-            // Needs at least 24 bytes even though a TCP header without options is 20.
-            if (data == null || data.Length < 24)
+            if (data == null || data.Length < 20)
             {
                 return null;
             }
