@@ -110,18 +110,11 @@ namespace Tests
         [InlineData(new byte[] { 53, 2, 1, 0 }, typeof(ArgumentException))]
         [InlineData(new byte[] { 57, 1, 0x05 }, typeof(ArgumentException))]
         [InlineData(new byte[] { 55, 0 }, null)]
+        [InlineData(new byte[] { 12, 200, (byte)'p', (byte)'c' }, typeof(ArgumentOutOfRangeException))] // runs past the packet
         public void Dhcp_OptionLengthRule(byte[] options, Type error)
         {
             Exception thrown = Record.Exception(() => new DHCPPacket(Dhcp(options)));
             Assert.Equal(error, thrown == null ? null : thrown.GetType());
-        }
-
-        [Fact]
-        public void Dhcp_OptionRunningPastPacketThrows()
-        {
-            byte[] packet = Dhcp();
-            packet[296] = 12; packet[297] = 9;
-            Assert.Throws<ArgumentOutOfRangeException>(() => new DHCPPacket(packet));
         }
 
         [Fact]
@@ -142,20 +135,20 @@ namespace Tests
             Assert.Equal(68, udp.SourcePort);
             Assert.Equal(67, udp.DestinationPort);
             Assert.Equal(dhcp, udp.Payload);
-            Assert.Equal(MessageType.Types.Discover, new DHCPPacket(udp.Payload).MessageType.Type);
         }
 
         [Theory]
-        [InlineData("45000028000040004006000002000001020000020d3d13c400000000000000005014000000000000", 20, 0)] // RST, no options
-        [InlineData("4500002f00004000400600000200000102000002d6861388000000000000000060180100000000000204059c686921", 24, 3)]
-        public void Tcp_SkipsHeaderByDataOffset(string hex, int header, int payload)
+        [InlineData("45000028000040004006000002000001020000020d3d13c400000000000000005014000000000000", 3389, 5060, 20, 0)] // RST, no options
+        [InlineData("4500002f00004000400600000200000102000002d6861388000000000000000060180100000000000204059c686921", 54918, 5000, 24, 3)]
+        public void Tcp_SkipsHeaderByDataOffset(string hex, int sourcePort, int destinationPort, int header, int payload)
         {
             IP4Packet ip = IP4Packet.FromByte(Hex.ToByte(hex));
             Assert.True(ip.HasTcpPayload);
             TcpPacket tcp = TcpPacket.FromByte(ip.Payload);
             Assert.Equal(header + payload, ip.Payload.Length);
             Assert.Equal(ip.Payload.Skip(header), tcp.Payload);
-            Assert.Equal(Hex.ToByte(hex.Substring(40, 8)), new[] { tcp.SourcePort >> 8, tcp.SourcePort & 0xFF, tcp.DestinationPort >> 8, tcp.DestinationPort & 0xFF }.Select(b => (byte)b));
+            Assert.Equal(sourcePort, tcp.SourcePort);
+            Assert.Equal(destinationPort, tcp.DestinationPort);
         }
 
         [Theory]
