@@ -92,8 +92,14 @@ public class SvgImage : StyleElement
 	{
 		// The DOM handler is registered only for the first subscriber and removed once the last
 		// one unsubscribes.
-		add {if (_OnClick == null) {_OnClick += value;SetEvent("onclick",_OnClick);} else {_OnClick += value;} }
+		add {if (_OnClick == null) {_OnClick += value;SetEvent("onclick",InvokeOnClick);} else {_OnClick += value;} }
 		remove {_OnClick -= value; if (_OnClick == null) {SetEvent("onclick",null);}}
+	}
+
+	private void InvokeOnClick(string value)
+	{
+		if (_OnClick != null)
+			_OnClick(value);
 	}
 }
 }
