@@ -60,12 +60,13 @@
             nodes = {};
         }
         each(r, 'E', function (e) {
-            var id = e.getAttribute('I'), node = document.createElement(e.getAttribute('N')), old = nodes[id];
+            // An element sent again replaces the one shown in its place; its children follow it.
+            var id = e.getAttribute('I'), node = document.createElement(e.getAttribute('N')), old = nodes[id], parent = nodes[e.getAttribute('P')] || root;
             node.id = id;
-            if (old && old.parentNode)
-                old.parentNode.replaceChild(node, old);
+            if (old && old.parentNode == parent)
+                parent.replaceChild(node, old);
             else
-                (nodes[e.getAttribute('P')] || root).appendChild(node);
+                parent.appendChild(node);
             nodes[id] = node;
         });
         each(r, 'A', function (a) {
