@@ -62,8 +62,8 @@ namespace LanteVio
 
                 // Both threads are started by this point; the UDP thread must start after the
                 // endpoints above are set, since it reads them.
-                TcpRecieveThread = new Thread(UdpRecieveThreadProc);
-                TcpRecieveThread.Start();
+                UdpRecieveThread = new Thread(UdpRecieveThreadProc);
+                UdpRecieveThread.Start();
             }
 
             public IPEndPoint EndPoint { get; set; }
@@ -229,7 +229,7 @@ namespace LanteVio
                         // A transport parameter is added only if neither the host part nor the
                         // trailing part already carries one, so an existing tag is never
                         // duplicated.
-                        if (addr.HostAppendix.Contains("transport=") == false && addr.Appendix.Contains("transport=") == false)
+                        if (addr.HostAppendix.Contains("transport=") == false && addr.Appendix?.Contains("transport=") != true)
                         {
                             if (string.IsNullOrEmpty(addr.HostAppendix) == false)
                             {

@@ -61,8 +61,7 @@ namespace LanteVio.Protocols.SIP
                     {
                         session.SetExpires(newexpires);
                     }
-                    SIPMessage.ResponseTo(message, SIPMessage.SIPStatus.Ok);
-                    _Server.Send(remoteEndPoint, message);
+                    _Server.Send(remoteEndPoint, SIPMessage.ResponseTo(message, SIPMessage.SIPStatus.Ok));
                     return;
                 }
             }
@@ -75,8 +74,7 @@ namespace LanteVio.Protocols.SIP
             }
             else
             {
-                SIPMessage.ResponseTo(message, SIPMessage.SIPStatus.Unauthorized);
-                _Server.Send(remoteEndPoint, message);
+                _Server.Send(remoteEndPoint, SIPMessage.ResponseTo(message, SIPMessage.SIPStatus.Unauthorized));
             }
         }
 

@@ -58,7 +58,7 @@ namespace LanteVio.Protocols.SIP
         private SIPMessage CreateActionFromCall(SIPCall call, string action)
         {
             SIPMessage message = new SIPMessage();
-            message.CommandRaw = action + " sip:" + RemoteName.GetSipAddressString() + " SIP/2.0";
+            message.CommandRaw = action + " " + RemoteName.GetSipAddressString() + " SIP/2.0";
             message.Via = "SIP/2.0/UDP " + RemoteName.GetAddressString() + ";rport;branch=" + call.InviteBranch;
             message.UserAgent = "Test";
             message.CallID = call.CallID;
