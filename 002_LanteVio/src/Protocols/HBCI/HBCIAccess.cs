@@ -167,7 +167,7 @@ namespace LanteVio.Protocols.HBCI
 
 			HBCIParser parser = new HBCIParser(ret);
 			String nBPV = GetElement("HIBPA", 0, 0, parser.Segments);
-			String nUPV = GetElement("HIUPA", 0, 0, parser.Segments);
+			String nUPV = GetElement("HIUPA", 1, 0, parser.Segments);
 			String nSyncedKeyId = GetElement("HISYN", 0, 0, parser.Segments);
 
 			// Stored values are only replaced when the answer contains them.

@@ -83,6 +83,7 @@ namespace LanteVio.Protocols.HBCI
 				else
 				{
 					_CurrentData += b;
+					isEscaped = false;
 				}
 			}
 
