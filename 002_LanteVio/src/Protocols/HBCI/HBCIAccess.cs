@@ -68,9 +68,10 @@ namespace LanteVio.Protocols.HBCI
 					stream.Flush();
 					stream.Close();
 
-					HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-					StreamReader sr = new StreamReader(resp.GetResponseStream());
-					return ce.GetString(System.Convert.FromBase64String(sr.ReadToEnd()));
+					// The response is closed so its connection goes back for the next exchange.
+					using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+					using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
+						return ce.GetString(System.Convert.FromBase64String(sr.ReadToEnd()));
 				});
 		}
 
