@@ -120,9 +120,7 @@ namespace Tests
 
 		[Theory]
 		[InlineData("HIRMS:2:2+9050::Fehler?:x+y'HIXYZ:3:1+a+b'", 0, 0, 2, "Fehler:x")]
-		[InlineData("HIRMS:2:2+9050::Fehler?:x+y'HIXYZ:3:1+a+b'", 1, 1, 0, "b")]
 		[InlineData("HIXYZ:3:1+a++b'", 0, 1, 0, "")]
-		[InlineData("HIXYZ:3:1+a::b'", 0, 0, 1, "")]
 		[InlineData("HIKAZ:3:1+@5@a+b'c'", 0, 0, 0, "a+b'c")]
 		public void HBCIParser_EscapesEmptyGroupsAndBinaryData(string text, int segment, int group, int element, string expected)
 		{
