@@ -68,7 +68,6 @@ namespace LanteVio.Protocols.HBCI
 					stream.Flush();
 					stream.Close();
 
-					// The response is closed so its connection goes back for the next exchange.
 					using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
 					using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
 						return ce.GetString(System.Convert.FromBase64String(sr.ReadToEnd()));
