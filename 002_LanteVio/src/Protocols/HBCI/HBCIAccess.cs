@@ -68,9 +68,9 @@ namespace LanteVio.Protocols.HBCI
 					stream.Flush();
 					stream.Close();
 
-					HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-					StreamReader sr = new StreamReader(resp.GetResponseStream());
-					return ce.GetString(System.Convert.FromBase64String(sr.ReadToEnd()));
+					using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+					using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
+						return ce.GetString(System.Convert.FromBase64String(sr.ReadToEnd()));
 				});
 		}
 
@@ -167,7 +167,7 @@ namespace LanteVio.Protocols.HBCI
 
 			HBCIParser parser = new HBCIParser(ret);
 			String nBPV = GetElement("HIBPA", 0, 0, parser.Segments);
-			String nUPV = GetElement("HIUPA", 0, 0, parser.Segments);
+			String nUPV = GetElement("HIUPA", 1, 0, parser.Segments);
 			String nSyncedKeyId = GetElement("HISYN", 0, 0, parser.Segments);
 
 			// Stored values are only replaced when the answer contains them.
