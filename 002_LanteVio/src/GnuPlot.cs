@@ -168,16 +168,17 @@ public class GnuPlotMemWriter : GnuPlotWriter
 	private Process _Process;
 
 	/// <summary>
-	/// Closing stdin lets gnuplot finish. Stdout is read only after exit, so large output may fill
-	/// the pipe first.
+	/// Closing stdin lets gnuplot finish. Stdout is read before waiting, so large output cannot fill
+	/// the pipe and block gnuplot.
 	/// </summary>
 	public string GetResult()
 	{
 		Flush();
 		_Process.StandardInput.Close();
+		string ret = _Process.StandardOutput.ReadToEnd();
 		_Process.WaitForExit();
 
-		return _Process.StandardOutput.ReadToEnd();
+		return ret;
 	}
 	
 	/// <summary>

@@ -13,7 +13,9 @@ namespace LanteVio
 
         private void Execute(string command, params string[] args)
         {
-
+            string output, error;
+            if (LanteVio.Utils.Executer.Execute(command, null, out output, out error, args) != 0)
+                throw new ApplicationException(error);
         }
 
         public void CreateLogicalVolume(string name, UInt64 size)
@@ -23,12 +25,12 @@ namespace LanteVio
 
         public void CreateSnapshot(string originalName, string snapshotName, UInt64 size)
         {
-            Execute("lvcreate", "--size", size.ToString(), "--name", snapshotName, _Name + "/" + originalName);
+            Execute("lvcreate", "--snapshot", "--size", size.ToString(), "--name", snapshotName, _Name + "/" + originalName);
         }
 
         public void RemoveLogicalVolume(string name)
         {
-            Execute("lvremove", name);
+            Execute("lvremove", "-f", _Name + "/" + name);
         }
     }
 }

@@ -86,11 +86,11 @@ namespace LanteVio.Smb
 				else
 				{
 					if (l[0] == "Workgroup")
-						ret.Workgroup = l[2];
+						ret.Workgroup = l[1];
 
 					// A "Server" line overrides the name already read from stderr.
 					if (l[0] == "Server")
-						ret.Name = l[2];
+						ret.Name = l[1];
 				}
 			}
 

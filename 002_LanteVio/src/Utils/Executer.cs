@@ -48,7 +48,7 @@ namespace LanteVio.Utils
             return ret.ToString();
         }
 
-        private static Process Start(string executable, string directory, bool redirectStdOut, params string[] arguments)
+        private static Process Start(string executable, string directory, bool redirectStdOut, bool redirectStdErr, params string[] arguments)
         {
             if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 throw new DirectoryNotFoundException(directory);
@@ -57,6 +57,7 @@ namespace LanteVio.Utils
                 startInfo.WorkingDirectory = directory;
             startInfo.Arguments = BuildArgument(true, arguments);
             startInfo.RedirectStandardOutput = redirectStdOut;
+            startInfo.RedirectStandardError = redirectStdErr;
             // UseShellExecute must be false for output redirection to work.
             startInfo.UseShellExecute = false;
             return Process.Start(startInfo);
@@ -64,18 +65,29 @@ namespace LanteVio.Utils
 
         public static int Execute(string executable, string directory, params string[] arguments)
         {
-            Process p = Start(executable, directory, false, arguments);
+            Process p = Start(executable, directory, false, false, arguments);
             p.WaitForExit();
             return p.ExitCode;
         }
 
         public static int Execute(string executable, string directory, out string output, params string[] arguments)
         {
-            Process p = Start(executable, directory, true, arguments);
+            Process p = Start(executable, directory, true, false, arguments);
             // Output is read to the end before waiting, so a full pipe cannot block the child
             // while the parent waits.
             output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
+            return p.ExitCode;
+        }
+
+        public static int Execute(string executable, string directory, out string output, out string error, params string[] arguments)
+        {
+            Process p = Start(executable, directory, true, true, arguments);
+            // Standard error is read on its own task, so neither pipe can fill up and block the child.
+            var stderr = p.StandardError.ReadToEndAsync();
+            output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            error = stderr.Result;
             return p.ExitCode;
         }
     }

@@ -16,13 +16,15 @@ namespace LanteVio.Virsh
         {
             List<string> argslist = new List<string>();
             argslist.Add(command);
-            argslist.Add(_DomainName);
+            // virsh restore takes only the saved file, which names the domain itself.
+            if (command != "restore")
+                argslist.Add(_DomainName);
             argslist.AddRange(args);
 
-            string output;
-            if (Executer.Execute("virsh", null, out output, argslist.ToArray()) != 0)
+            string output, error;
+            if (Executer.Execute("virsh", null, out output, out error, argslist.ToArray()) != 0)
             {
-                throw new VirshException(output);
+                throw new VirshException(error);
             }
             return output;
         }
@@ -92,7 +94,7 @@ namespace LanteVio.Virsh
 
         public void AttachDisk(string source, string target)
         {
-            Exec("attach-disk", source, target, "--driver", "qemu", "--subdriver", "raw", "--type", "block");
+            Exec("attach-disk", source, target, "--driver", "qemu", "--subdriver", "raw", "--sourcetype", "block");
         }
 
         public void DetachDisk(string target)
