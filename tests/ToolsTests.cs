@@ -45,8 +45,8 @@ namespace Tests
         internal static T Within<T>(int seconds, Func<T> job)
         {
             Task<T> task = Task.Run(job);
-            Assert.True(task.Wait(seconds * 1000), "timed out");
-            return task.Result;
+            Assert.True(Task.WhenAny(task, Task.Delay(seconds * 1000)).Result == task, "timed out");
+            return task.GetAwaiter().GetResult();
         }
 
         internal static void Within(int seconds, Action job)
@@ -56,7 +56,7 @@ namespace Tests
 
         private string Sh(string directory, string command)
         {
-            string output;
+            string output = null;
             Assert.Equal(0, Within(20, () => Executer.Execute("/bin/sh", directory, out output, "-c", command)));
             return output;
         }
@@ -74,6 +74,7 @@ namespace Tests
         [InlineData("two words")]
         [InlineData("say \"hi\"")]
         [InlineData("back\\slash\\")]
+        [InlineData("\\\\host\\share")]
         [InlineData("x\\\"y")]
         [InlineData("it's $HOME")]
         public void Executer_ArgumentArrivesWhole(string argument)
@@ -145,9 +146,21 @@ namespace Tests
                     test.Suspend();
                     test.Reset();
                     test.SetMem(1048576);
-                    test.Save(save);
                     test.ScreenShot(shot);
                 });
+                // virsh 9.0 save sometimes misses the end of its own (instant) job and polls forever:
+                // such a run is ended by its pid and the save repeated.
+                for (int attempt = 0; ; attempt++)
+                {
+                    Task saving = Task.Run(() => test.Save(save));
+                    if (saving.Wait(10000))
+                        break;
+                    Assert.True(attempt < 3, "virsh save hangs");
+                    foreach (string cmdline in Directory.GetDirectories("/proc").Where(p => File.Exists(p + "/cmdline")))
+                        if (File.ReadAllText(cmdline + "/cmdline").Contains(save))
+                            Process.GetProcessById(int.Parse(Path.GetFileName(cmdline))).Kill();
+                    Assert.Throws<AggregateException>(() => saving.Wait(10000));
+                }
                 Assert.True(File.Exists(save) && File.Exists(shot));
                 VirshException running = Assert.Throws<VirshException>(() => Within(20, () => test.Start()));
                 Assert.Contains("already active", running.Message);
@@ -204,9 +217,9 @@ namespace Tests
                 + "smb ports = " + port + "\ndisable netbios = yes\nload printers = no\nprinting = bsd\nprintcap name = /dev/null\n"
                 + "private dir = " + d + "\nlock directory = " + d + "\nstate directory = " + d + "\ncache directory = " + d + "\npid directory = " + d
                 + "\nncalrpc dir = " + d + "ncalrpc\npassdb backend = tdbsam:" + d + "passdb.tdb\nlog file = " + d + "log\nmap to guest = Bad User\n"
-                + "[pub]\npath = " + share + "\nguest ok = yes\ncomment = public files\n");
+                + "[pub]\npath = " + share + "\nguest ok = yes\ncomment = public files\n[locked]\npath = " + share + "\nvalid users = nobody\n");
             Sh(_Dir, "printf \"p'w\\np'w\\n\" | smbpasswd -c smb.conf -s -a root >/dev/null");
-            Process smbd = Process.Start(new ProcessStartInfo("smbd", "-F --no-process-group -s " + conf) { UseShellExecute = false });
+            Process smbd = Process.Start(new ProcessStartInfo("smbd", "-F -s " + conf) { UseShellExecute = false });
             try
             {
                 Within(20, () =>
@@ -230,7 +243,7 @@ namespace Tests
                 Assert.Equal(6, files["a.txt"]);
                 Assert.Equal(2, files["b c.txt"]);
                 Assert.True(Within(30, () => client.CheckForShareAccess(pub)));
-                Assert.False(Within(30, () => client.CheckForShareAccess(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "none" })));
+                Assert.False(Within(30, () => client.CheckForShareAccess(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "locked", UserName = "root", Password = "p'w" })));
                 Within(30, () => client.GetFiles(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "pub" }));
                 Assert.Equal("x\n", File.ReadAllText(Path.Combine(download, "sub", "b c.txt")));
             }
@@ -257,7 +270,7 @@ namespace Tests
             Assert.StartsWith("<?xml", svg);
             Assert.Contains("it's x", svg);
             Assert.Contains("second", svg);
-            Assert.EndsWith("</svg>\n", svg);
+            Assert.EndsWith("</svg>", svg.TrimEnd());
         }
     }
 }

@@ -57,7 +57,7 @@ namespace Tests
                 logger.LogError("broken");
                 logger.SetValue("runs", 2);
                 logger.LogException(new InvalidOperationException("bad"));
-                Assert.Equal(new[] { Logger.LogType.Error, Logger.LogType.Info, Logger.LogType.Exception }, logger.Entries.Select(e => e.Type));
+                Assert.Equal("Error Info Exception", string.Join(" ", logger.Entries.Select(e => e.Type)));
                 Assert.Equal("2", logger.Values["runs"]);
                 Assert.Equal(new[] { "broken", "runs=2" }, added.Take(2));
                 string[] lines = File.ReadAllLines(file);

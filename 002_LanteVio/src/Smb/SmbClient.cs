@@ -297,7 +297,7 @@ namespace LanteVio.Smb
 		private static string BuildLoginString(SmbLogin login, bool list)
 		{
 			string stringSplit = "'";
-			string shareSplit = "\\\\";
+			string shareSplit = "\\";
 			// Uses anonymous login (-N) unless both user name and password are set.
 			string userNamePassword = string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password) ? "-N" : string.Format("-U {0}{1}%{2}{0}", stringSplit, EscapeSingleQuoted(login.UserName), EscapeSingleQuoted(login.Password));
 			string hostAndShare;

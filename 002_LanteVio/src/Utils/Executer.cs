@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Text;
 using System.Diagnostics;
@@ -25,11 +26,15 @@ namespace LanteVio.Utils
         /// <summary>
         /// Follows the Windows command-line rules: backslashes before a quote or the closing quote
         /// are doubled, and a quote gets one extra backslash. For example a\"b becomes a\\\"b.
+        /// Mono on Unix splits the command line by shell rules instead, where every backslash and
+        /// quote inside double quotes takes a backslash.
         /// </summary>
         private static string EscapeArgument(string arg)
         {
             if (arg == null)
                 return "";
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                return arg.Replace("\\", "\\\\").Replace("\"", "\\\"");
             StringBuilder ret = new StringBuilder();
             int backslashes = 0;
             foreach (char c in arg)
