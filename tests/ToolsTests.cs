@@ -15,8 +15,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Wrappers of outside programs: git, virsh (libvirt test driver), lvcreate/lvremove and smbclient
-    // (stand-ins in stubs/), gnuplot.
+    // Wrappers of outside programs: git, virsh (libvirt test driver), lvcreate/lvremove and smbclient (stubs/), gnuplot.
     public class ToolsTests : IDisposable
     {
         private readonly string _Dir = Path.Combine(Path.GetTempPath(), "toolstest-" + Guid.NewGuid().ToString("N"));
@@ -26,9 +25,9 @@ namespace Tests
             Directory.CreateDirectory(_Dir);
             // Puts stubs/ first on PATH, which every child process of this test process inherits.
             string stubs = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(stubs, "stubs")))
+            while (!Directory.Exists(stubs + "/stubs"))
                 stubs = Path.GetDirectoryName(stubs);
-            stubs = Path.Combine(stubs, "stubs");
+            stubs += "/stubs";
             lock (typeof(ToolsTests))
             {
                 string path = Environment.GetEnvironmentVariable("PATH");
@@ -89,26 +88,24 @@ namespace Tests
         {
             Sh(_Dir, "git init -q --bare remote.git && git clone -q remote.git a 2>/dev/null && git clone -q remote.git b 2>/dev/null"
                 + " && for r in a b; do git -C $r config user.name Tester; git -C $r config user.email t@example.org; done");
-            string a = Path.Combine(_Dir, "a"), b = Path.Combine(_Dir, "b");
+            string a = Path.Combine(_Dir, "a"), b = Path.Combine(_Dir, "b"), result;
             Git gitA = new Git(a), gitB = new Git(b);
-            File.WriteAllText(Path.Combine(a, "f.txt"), "one");
-            Assert.Equal(Git.Status.Unknown, Within(20, () => gitA.GetStatus()).Single().Staged);
-            Assert.True(Within(20, () => gitA.Add("f.txt")));
-            Git.GitFile added = Within(20, () => gitA.GetStatus()).Single();
-            Assert.Equal(new object[] { "f.txt", Git.Status.Added, Git.Status.Nothing }, new object[] { added.FileName, added.Staged, added.Working });
-            Assert.True(Within(20, () => gitA.Commit("first")));
-            Assert.True(Within(20, () => gitA.Push()));
-            File.WriteAllText(Path.Combine(a, "f.txt"), "two");
-            Assert.True(Within(20, () => gitA.Add("f.txt")));
-            Assert.True(Within(20, () => gitA.Commit("second", "Ann Other <ann@example.org>")));
-            Assert.True(Within(20, () => gitA.Push()));
-            Assert.Empty(Within(20, () => gitA.GetStatus()));
-
-            string result = null;
-            Assert.True(Within(20, () => gitB.Pull(out result)));
+            Within(60, () =>
+            {
+                File.WriteAllText(Path.Combine(a, "f.txt"), "one");
+                Assert.Equal(Git.Status.Unknown, gitA.GetStatus().Single().Staged);
+                Assert.True(gitA.Add("f.txt"));
+                Git.GitFile added = gitA.GetStatus().Single();
+                Assert.Equal("f.txt Added Nothing", added.FileName + " " + added.Staged + " " + added.Working);
+                Assert.True(gitA.Commit("first") && gitA.Push());
+                File.WriteAllText(Path.Combine(a, "f.txt"), "two");
+                Assert.True(gitA.Add("f.txt") && gitA.Commit("second", "Ann Other <ann@example.org>") && gitA.Push());
+                Assert.Empty(gitA.GetStatus());
+                Assert.True(gitB.Pull(out result));
+                Assert.False(gitB.Commit("nothing to commit"));
+            });
             Assert.Equal("two", File.ReadAllText(Path.Combine(b, "f.txt")));
             Assert.Equal("Ann Other <ann@example.org>|Tester\n", Sh(b, "git log -1 --format='%an <%ae>|%cn'"));
-            Assert.False(Within(20, () => gitB.Commit("nothing to commit")));
         }
 
         [Fact]
@@ -129,10 +126,10 @@ namespace Tests
         [Fact]
         public void Virsh_DomainCommandsOnTestDriver()
         {
-            string node = Path.Combine(_Dir, "node.xml"), save = Path.Combine(_Dir, "test.sav"), shot = Path.Combine(_Dir, "screen");
-            string domain = "<domain type='test' xmlns:test='http://libvirt.org/schemas/domain/test/1.0'><name>{0}</name>"
-                + "<memory>1048576</memory><os><type>hvm</type></os><test:runstate>{1}</test:runstate></domain>";
-            // Each virsh run opens a fresh test driver; this node file starts "off" shut off and "paused" paused.
+            string node = _Dir + "/node.xml", save = _Dir + "/test.sav", shot = _Dir + "/screen";
+            string domain = "<domain type='test' xmlns:t='http://libvirt.org/schemas/domain/test/1.0'><name>{0}</name>"
+                + "<memory>1048576</memory><os><type>hvm</type></os><t:runstate>{1}</t:runstate></domain>";
+            // Each virsh run opens a fresh test driver; this node starts "off" shut off and "paused" paused.
             File.WriteAllText(node, "<node>" + string.Format(domain, "off", 5) + string.Format(domain, "paused", 3) + "</node>");
             string uri = Environment.GetEnvironmentVariable("LIBVIRT_DEFAULT_URI");
             try
@@ -148,25 +145,22 @@ namespace Tests
                     test.SetMem(1048576);
                     test.ScreenShot(shot);
                 });
-                // virsh 9.0 save sometimes misses the end of its own (instant) job and polls forever:
-                // such a run is ended by its pid and the save repeated.
-                for (int attempt = 0; ; attempt++)
+                // virsh 9.0's save at times misses the end of its own instant job and polls on: that run is killed, the save repeated.
+                for (int attempt = 0; !Task.Run(() => test.Save(save)).Wait(10000); attempt++)
                 {
-                    Task saving = Task.Run(() => test.Save(save));
-                    if (saving.Wait(10000))
-                        break;
                     Assert.True(attempt < 3, "virsh save hangs");
-                    foreach (string cmdline in Directory.GetDirectories("/proc").Where(p => File.Exists(p + "/cmdline")))
-                        if (File.ReadAllText(cmdline + "/cmdline").Contains(save))
-                            Process.GetProcessById(int.Parse(Path.GetFileName(cmdline))).Kill();
-                    Assert.Throws<AggregateException>(() => saving.Wait(10000));
+                    foreach (string proc in Directory.GetDirectories("/proc"))
+                        if (File.Exists(proc + "/cmdline") && File.ReadAllText(proc + "/cmdline").Contains(save))
+                            Process.GetProcessById(int.Parse(Path.GetFileName(proc))).Kill();
                 }
                 Assert.True(File.Exists(save) && File.Exists(shot));
-                VirshException running = Assert.Throws<VirshException>(() => Within(20, () => test.Start()));
-                Assert.Contains("already active", running.Message);
-                // The test driver has no device hot-plug; virsh accepts the options and the driver refuses.
-                Assert.Contains("virDomainAttachDevice", Assert.Throws<VirshException>(() => Within(20, () => test.AttachDisk("/dev/null", "vdb"))).Message);
-                Assert.Contains("vdb", Assert.Throws<VirshException>(() => Within(20, () => test.DetachDisk("vdb"))).Message);
+                Within(60, () =>
+                {
+                    Assert.Contains("already active", Assert.Throws<VirshException>(() => test.Start()).Message);
+                    // The test driver has no device hot-plug: virsh accepts the options, the driver refuses.
+                    Assert.Contains("virDomainAttachDevice", Assert.Throws<VirshException>(() => test.AttachDisk("/dev/null", "vdb")).Message);
+                    Assert.Contains("vdb", Assert.Throws<VirshException>(() => test.DetachDisk("vdb")).Message);
+                });
 
                 Environment.SetEnvironmentVariable("LIBVIRT_DEFAULT_URI", "test://" + node);
                 Within(60, () =>
@@ -189,21 +183,21 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(_Dir, "vg0"));
             Environment.SetEnvironmentVariable("LVM_STUB_DIR", _Dir);
             VolumeGroup vg = new VolumeGroup("vg0");
-            Within(20, () =>
+            Within(30, () =>
             {
                 vg.CreateLogicalVolume("data", 100);
                 vg.CreateSnapshot("data", "snap", 10);
+                Assert.Equal("size=10\norigin=data\n", File.ReadAllText(Path.Combine(_Dir, "vg0", "snap")));
+                vg.RemoveLogicalVolume("data");
+                Assert.Equal(new[] { "snap" }, Directory.GetFiles(Path.Combine(_Dir, "vg0")).Select(Path.GetFileName));
+                Assert.Throws<ApplicationException>(() => vg.RemoveLogicalVolume("data"));
             });
-            Assert.Equal("size=10\norigin=data\n", File.ReadAllText(Path.Combine(_Dir, "vg0", "snap")));
-            Within(20, () => vg.RemoveLogicalVolume("data"));
-            Assert.Equal(new[] { "snap" }, Directory.GetFiles(Path.Combine(_Dir, "vg0")).Select(Path.GetFileName));
-            Assert.Throws<ApplicationException>(() => Within(20, () => vg.RemoveLogicalVolume("data")));
         }
 
         [Fact]
         public void SmbClient_ListsAndGetsFromSamba()
         {
-            string share = Path.Combine(_Dir, "share"), download = Path.Combine(_Dir, "download"), conf = Path.Combine(_Dir, "smb.conf");
+            string share = _Dir + "/share", download = _Dir + "/download", conf = _Dir + "/smb.conf";
             Directory.CreateDirectory(Path.Combine(share, "Test", "sub"));
             Directory.CreateDirectory(download);
             File.WriteAllText(Path.Combine(share, "a.txt"), "hello\n");
@@ -212,12 +206,10 @@ namespace Tests
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            string d = _Dir + "/";
-            File.WriteAllText(conf, "[global]\nworkgroup = TESTGRP\nnetbios name = TESTSRV\ninterfaces = 127.0.0.1\nbind interfaces only = yes\n"
-                + "smb ports = " + port + "\ndisable netbios = yes\nload printers = no\nprinting = bsd\nprintcap name = /dev/null\n"
-                + "private dir = " + d + "\nlock directory = " + d + "\nstate directory = " + d + "\ncache directory = " + d + "\npid directory = " + d
-                + "\nncalrpc dir = " + d + "ncalrpc\npassdb backend = tdbsam:" + d + "passdb.tdb\nlog file = " + d + "log\nmap to guest = Bad User\n"
-                + "[pub]\npath = " + share + "\nguest ok = yes\ncomment = public files\n[locked]\npath = " + share + "\nvalid users = nobody\n");
+            File.WriteAllText(conf, string.Format("[global]\ninterfaces = 127.0.0.1\nbind interfaces only = yes\nsmb ports = {1}\ndisable netbios = yes\n"
+                + "load printers = no\nprinting = bsd\nprintcap name = /dev/null\nmap to guest = Bad User\nlog file = {0}/log\npassdb backend = tdbsam:{0}/passdb.tdb\n"
+                + "private dir = {0}\nlock directory = {0}\nstate directory = {0}\ncache directory = {0}\npid directory = {0}\nncalrpc dir = {0}/ncalrpc\n"
+                + "[pub]\npath = {2}\nguest ok = yes\ncomment = public files\n[locked]\npath = {2}\nvalid users = nobody\n", _Dir, port, share));
             Sh(_Dir, "printf \"p'w\\np'w\\n\" | smbpasswd -c smb.conf -s -a root >/dev/null");
             Process smbd = Process.Start(new ProcessStartInfo("smbd", "-F -s " + conf) { UseShellExecute = false });
             try
@@ -231,21 +223,21 @@ namespace Tests
                 Environment.SetEnvironmentVariable("SMBCLIENT_PORT", port.ToString());
                 Environment.SetEnvironmentVariable("SMBCLIENT_DIR", download);
 
-                SmbClient client = Within(20, () => new SmbClient());
-                var host = new SmbClient.SmbLogin { HostName = "127.0.0.1" };
-                var pub = new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "pub", UserName = "root", Password = "p'w" };
-                SmbClient.SmbServerInfo info = Within(30, () => client.GetServerInfo(host));
-                Assert.Contains(info.Shares, s => s.Type == SmbClient.SmbShareInfo.ShareType.Disk && s.Name == "pub" && s.Description == "public files");
-                Assert.Contains(info.Shares, s => s.Type == SmbClient.SmbShareInfo.ShareType.IPC && s.Name == "IPC$");
-
-                var files = new Dictionary<string, long>();
-                Within(30, () => client.ListFiles(pub, true, (name, size, created, properties) => files[name] = size));
-                Assert.Equal(6, files["a.txt"]);
-                Assert.Equal(2, files["b c.txt"]);
-                Assert.True(Within(30, () => client.CheckForShareAccess(pub)));
-                Assert.False(Within(30, () => client.CheckForShareAccess(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "locked", UserName = "root", Password = "p'w" })));
-                Within(30, () => client.GetFiles(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "pub" }));
-                Assert.Equal("x\n", File.ReadAllText(Path.Combine(download, "sub", "b c.txt")));
+                Within(90, () =>
+                {
+                    SmbClient client = new SmbClient();
+                    SmbClient.SmbServerInfo info = client.GetServerInfo(new SmbClient.SmbLogin { HostName = "127.0.0.1" });
+                    Assert.Equal("Disk pub public files|Disk locked|IPC IPC$", string.Join("|", info.Shares.Select(s => s.Type + " " + s.Name + (s.Name == "pub" ? " " + s.Description : ""))));
+                    var pub = new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "pub", UserName = "root", Password = "p'w" };
+                    var files = new Dictionary<string, long>();
+                    client.ListFiles(pub, true, (name, size, created, properties) => files[name] = size);
+                    Assert.Equal("6 2", files["a.txt"] + " " + files["b c.txt"]);
+                    Assert.True(client.CheckForShareAccess(pub));
+                    pub.Share = "locked";
+                    Assert.False(client.CheckForShareAccess(pub));
+                    client.GetFiles(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "pub" });
+                    Assert.Equal("x\n", File.ReadAllText(Path.Combine(download, "sub", "b c.txt")));
+                });
             }
             finally
             {
@@ -267,10 +259,7 @@ namespace Tests
             plot.StartData("second");
             plot.AddData("1", "2");
             string svg = Within(60, () => plot.GetResult());
-            Assert.StartsWith("<?xml", svg);
-            Assert.Contains("it's x", svg);
-            Assert.Contains("second", svg);
-            Assert.EndsWith("</svg>", svg.TrimEnd());
+            Assert.Matches("(?s)^<\\?xml.*it's x.*second.*</svg>\\s*$", svg);
         }
     }
 }

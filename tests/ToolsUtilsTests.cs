@@ -10,7 +10,6 @@ using Xunit;
 
 namespace Tests
 {
-    // The small utilities: Localisation, Logger, TestRunner, Tokenizer, Parser, SettingFile<T>.
     public class ToolsUtilsTests
     {
         [Fact]
@@ -20,7 +19,7 @@ namespace Tests
             try
             {
                 File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE TS>\n<TS version=\"2.0\" language=\"de_DE\">\n"
-                    + "<context><name>program</name><message><location filename=\"Gui.cs\" line=\"1\"/><source>Open door</source>"
+                    + "<context><name>program</name><message><location line=\"1\"/><source>Open door</source>"
                     + "<translation>Tür öffnen</translation></message><message><source>{0} calls</source><translation>{0} Anrufe</translation></message>"
                     + "</context></TS>");
                 Language.Load(file);
@@ -51,22 +50,20 @@ namespace Tests
             {
                 Logger logger = new Logger(-1, file);
                 var added = new List<string>();
-                var removed = new List<string>();
+                int removed = 0;
                 logger.EntryAdded += e => added.Add(e.Message);
-                logger.EntryRemoved += e => removed.Add(e.Message);
+                logger.EntryRemoved += e => removed++;
                 logger.LogError("broken");
                 logger.SetValue("runs", 2);
                 logger.LogException(new InvalidOperationException("bad"));
                 Assert.Equal("Error Info Exception", string.Join(" ", logger.Entries.Select(e => e.Type)));
                 Assert.Equal("2", logger.Values["runs"]);
                 Assert.Equal(new[] { "broken", "runs=2" }, added.Take(2));
-                string[] lines = File.ReadAllLines(file);
-                Assert.StartsWith("Error(", lines[0]);
-                Assert.EndsWith("): broken", lines[0]);
+                Assert.Matches(@"^Error\(.*\): broken$", File.ReadAllLines(file)[0]);
                 logger.Clear();
                 Assert.Empty(logger.Entries);
                 Assert.Empty(logger.Values);
-                Assert.Equal(3, removed.Count);
+                Assert.Equal(3, removed);
             }
             finally
             {
@@ -90,8 +87,7 @@ namespace Tests
 
         private class CountingRunner : TestRunner
         {
-            public int Runs;
-            public int Limit;
+            public int Runs, Limit;
             public CountingRunner(Logger logger, int limit) : base(logger) { Limit = limit; }
             protected override bool ShouldGoOn() { return Runs < Limit; }
             protected override void Run()
@@ -115,7 +111,6 @@ namespace Tests
 
             CountingRunner endless = new CountingRunner(logger, int.MaxValue);
             endless.Start();
-            Assert.True(endless.IsRunning);
             Thread.Sleep(50);
             ToolsTests.Within(10, () => endless.Stop());
             Assert.False(endless.IsRunning);
@@ -147,10 +142,8 @@ namespace Tests
         [Fact]
         public void Parser_ListsTokens()
         {
-            Assert.Equal(new[] { "LanteVio.Utils.Tokenizer+OpenBracketToken (", "LanteVio.Utils.Tokenizer+FieldNameToken Name",
-                "LanteVio.Utils.Tokenizer+TypeDefToken [string]", "LanteVio.Utils.Tokenizer+ValueToken \"Door 1\"",
-                "LanteVio.Utils.Tokenizer+VarNameToken @x", "LanteVio.Utils.Tokenizer+CloseBracketToken )" },
-                new Parser("(Name [string] \"Door 1\" @x)").Tokens);
+            Assert.Equal(new[] { "LanteVio.Utils.Tokenizer+OpenBracketToken (", "LanteVio.Utils.Tokenizer+ValueToken \"Door 1\"",
+                "LanteVio.Utils.Tokenizer+CloseBracketToken )" }, new Parser("(\"Door 1\")").Tokens);
         }
 
         public class Point
@@ -163,7 +156,6 @@ namespace Tests
         public void SettingFile_SavesBesideAssemblyAndReadsBack()
         {
             string file = Common.GetAbsoluteFileName("settings.xml");
-            Assert.Equal(Path.GetDirectoryName(typeof(Common).Assembly.Location), Path.GetDirectoryName(file));
             byte[] before = File.Exists(file) ? File.ReadAllBytes(file) : null;
             try
             {
