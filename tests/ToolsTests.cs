@@ -15,10 +15,10 @@ using Xunit;
 
 namespace Tests
 {
-    // Wrappers of outside programs: git, virsh (libvirt test driver), lvcreate/lvremove and smbclient (stubs/), gnuplot.
+    // Wrappers of outside programs; lvcreate, lvremove and smbclient are stand-ins in stubs/.
     public class ToolsTests : IDisposable
     {
-        private readonly string _Dir = Path.Combine(Path.GetTempPath(), "toolstest-" + Guid.NewGuid().ToString("N"));
+        private readonly string _Dir = Path.Combine(Path.GetTempPath(), "toolstest-" + Guid.NewGuid());
 
         public ToolsTests()
         {
@@ -114,11 +114,8 @@ namespace Tests
             Sh(_Dir, "git init -q && git config user.name T && git config user.email t@e && touch m d r && git add . && git commit -qm i"
                 + " && echo 1 > m && git add m && echo 2 > m && rm d && touch n && git add n && touch u");
             Git git = new Git(_Dir);
-            var status = Within(20, () => git.GetStatus()).ToDictionary(f => f.FileName, f => f.Staged + "/" + f.Working);
-            Assert.Equal("Modified/Modified", status["m"]);
-            Assert.Equal("Nothing/Deleted", status["d"]);
-            Assert.Equal("Added/Nothing", status["n"]);
-            Assert.Equal("Unknown/Unknown", status["u"]);
+            var status = Within(20, () => git.GetStatus()).OrderBy(f => f.FileName).Select(f => f.FileName + " " + f.Staged + "/" + f.Working);
+            Assert.Equal("d Nothing/Deleted|m Modified/Modified|n Added/Nothing|u Unknown/Unknown", string.Join("|", status));
             Sh(_Dir, "git mv r r2");
             Assert.Throws<ArgumentOutOfRangeException>(() => Within(20, () => git.GetStatus()));
         }
@@ -138,12 +135,11 @@ namespace Tests
                 VirshDomain test = new VirshDomain("test");
                 Within(60, () =>
                 {
-                    test.Shutdown(false);
-                    test.Shutdown(true);
-                    test.Suspend();
-                    test.Reset();
-                    test.SetMem(1048576);
-                    test.ScreenShot(shot);
+                    test.Shutdown(false); test.Shutdown(true); test.Suspend(); test.Reset(); test.SetMem(1048576); test.ScreenShot(shot);
+                    Assert.Contains("already active", Assert.Throws<VirshException>(() => test.Start()).Message);
+                    // The test driver has no hot-plug: virsh takes the options, the driver refuses.
+                    Assert.Contains("virDomainAttachDevice", Assert.Throws<VirshException>(() => test.AttachDisk("/dev/null", "vdb")).Message);
+                    Assert.Contains("vdb", Assert.Throws<VirshException>(() => test.DetachDisk("vdb")).Message);
                 });
                 // virsh 9.0's save at times misses the end of its own instant job and polls on: that run is killed, the save repeated.
                 for (int attempt = 0; !Task.Run(() => test.Save(save)).Wait(10000); attempt++)
@@ -154,21 +150,10 @@ namespace Tests
                             Process.GetProcessById(int.Parse(Path.GetFileName(proc))).Kill();
                 }
                 Assert.True(File.Exists(save) && File.Exists(shot));
-                Within(60, () =>
-                {
-                    Assert.Contains("already active", Assert.Throws<VirshException>(() => test.Start()).Message);
-                    // The test driver has no device hot-plug: virsh accepts the options, the driver refuses.
-                    Assert.Contains("virDomainAttachDevice", Assert.Throws<VirshException>(() => test.AttachDisk("/dev/null", "vdb")).Message);
-                    Assert.Contains("vdb", Assert.Throws<VirshException>(() => test.DetachDisk("vdb")).Message);
-                });
-
                 Environment.SetEnvironmentVariable("LIBVIRT_DEFAULT_URI", "test://" + node);
                 Within(60, () =>
                 {
-                    new VirshDomain("off").Start();
-                    new VirshDomain("off").SetMaxMem(2097152);
-                    new VirshDomain("paused").Resume();
-                    test.Restore(save);
+                    new VirshDomain("off").Start(); new VirshDomain("off").SetMaxMem(2097152); new VirshDomain("paused").Resume(); test.Restore(save);
                 });
             }
             finally

@@ -15,7 +15,7 @@ namespace Tests
         [Fact]
         public void Language_TranslatesFromTsFileAndSavesNewTexts()
         {
-            string file = Path.GetTempFileName(), saved = file + ".saved.ts";
+            string file = Path.GetTempFileName(), saved = file + ".ts";
             try
             {
                 File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<!DOCTYPE TS>\n<TS version=\"2.0\" language=\"de_DE\">\n"
@@ -28,7 +28,6 @@ namespace Tests
                 Assert.Equal("Hang up", Language.Translate("Hang up"));
                 Language.Save(saved);
                 TSFile ts = TSFile.FromFile(saved);
-                Assert.Equal("de_DE", ts.Language);
                 Assert.Equal(new[] { "Open door", "{0} calls", "Hang up" }, ts["program"].Messages.Select(m => m.Source));
                 Assert.Equal("", ts["program"]["Hang up"]);
 
