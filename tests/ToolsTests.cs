@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Wrappers of outside programs; lvcreate, lvremove and smbclient are stand-ins in stubs/.
+    // lvcreate, lvremove and smbclient are stand-ins in stubs/.
     public class ToolsTests : IDisposable
     {
         private readonly string _Dir = Path.Combine(Path.GetTempPath(), "toolstest-" + Guid.NewGuid());
@@ -38,7 +38,9 @@ namespace Tests
 
         public void Dispose()
         {
-            Directory.Delete(_Dir, true);
+            // smbd's helpers may still be writing here.
+            for (int i = 0; Directory.Exists(_Dir); i++)
+                try { Directory.Delete(_Dir, true); } catch (IOException) when (i < 5) { System.Threading.Thread.Sleep(200); }
         }
 
         internal static T Within<T>(int seconds, Func<T> job)
@@ -88,23 +90,23 @@ namespace Tests
         {
             Sh(_Dir, "git init -q --bare remote.git && git clone -q remote.git a 2>/dev/null && git clone -q remote.git b 2>/dev/null"
                 + " && for r in a b; do git -C $r config user.name Tester; git -C $r config user.email t@example.org; done");
-            string a = Path.Combine(_Dir, "a"), b = Path.Combine(_Dir, "b"), result;
+            string a = _Dir + "/a", b = _Dir + "/b", result;
             Git gitA = new Git(a), gitB = new Git(b);
             Within(60, () =>
             {
-                File.WriteAllText(Path.Combine(a, "f.txt"), "one");
+                File.WriteAllText(a + "/f.txt", "one");
                 Assert.Equal(Git.Status.Unknown, gitA.GetStatus().Single().Staged);
                 Assert.True(gitA.Add("f.txt"));
                 Git.GitFile added = gitA.GetStatus().Single();
                 Assert.Equal("f.txt Added Nothing", added.FileName + " " + added.Staged + " " + added.Working);
                 Assert.True(gitA.Commit("first") && gitA.Push());
-                File.WriteAllText(Path.Combine(a, "f.txt"), "two");
+                File.WriteAllText(a + "/f.txt", "two");
                 Assert.True(gitA.Add("f.txt") && gitA.Commit("second", "Ann Other <ann@example.org>") && gitA.Push());
                 Assert.Empty(gitA.GetStatus());
                 Assert.True(gitB.Pull(out result));
                 Assert.False(gitB.Commit("nothing to commit"));
             });
-            Assert.Equal("two", File.ReadAllText(Path.Combine(b, "f.txt")));
+            Assert.Equal("two", File.ReadAllText(b + "/f.txt"));
             Assert.Equal("Ann Other <ann@example.org>|Tester\n", Sh(b, "git log -1 --format='%an <%ae>|%cn'"));
         }
 
@@ -165,16 +167,16 @@ namespace Tests
         [Fact]
         public void VolumeGroup_CreatesSnapshotsAndRemoves()
         {
-            Directory.CreateDirectory(Path.Combine(_Dir, "vg0"));
+            Directory.CreateDirectory(_Dir + "/vg0");
             Environment.SetEnvironmentVariable("LVM_STUB_DIR", _Dir);
             VolumeGroup vg = new VolumeGroup("vg0");
             Within(30, () =>
             {
                 vg.CreateLogicalVolume("data", 100);
                 vg.CreateSnapshot("data", "snap", 10);
-                Assert.Equal("size=10\norigin=data\n", File.ReadAllText(Path.Combine(_Dir, "vg0", "snap")));
+                Assert.Equal("size=10\norigin=data\n", File.ReadAllText(_Dir + "/vg0/snap"));
                 vg.RemoveLogicalVolume("data");
-                Assert.Equal(new[] { "snap" }, Directory.GetFiles(Path.Combine(_Dir, "vg0")).Select(Path.GetFileName));
+                Assert.Equal(new[] { "snap" }, Directory.GetFiles(_Dir + "/vg0").Select(Path.GetFileName));
                 Assert.Throws<ApplicationException>(() => vg.RemoveLogicalVolume("data"));
             });
         }
@@ -183,10 +185,10 @@ namespace Tests
         public void SmbClient_ListsAndGetsFromSamba()
         {
             string share = _Dir + "/share", download = _Dir + "/download", conf = _Dir + "/smb.conf";
-            Directory.CreateDirectory(Path.Combine(share, "Test", "sub"));
+            Directory.CreateDirectory(share + "/Test/sub");
             Directory.CreateDirectory(download);
-            File.WriteAllText(Path.Combine(share, "a.txt"), "hello\n");
-            File.WriteAllText(Path.Combine(share, "Test", "sub", "b c.txt"), "x\n");
+            File.WriteAllText(share + "/a.txt", "hello\n");
+            File.WriteAllText(share + "/Test/sub/b c.txt", "x\n");
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
@@ -221,7 +223,7 @@ namespace Tests
                     pub.Share = "locked";
                     Assert.False(client.CheckForShareAccess(pub));
                     client.GetFiles(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "pub" });
-                    Assert.Equal("x\n", File.ReadAllText(Path.Combine(download, "sub", "b c.txt")));
+                    Assert.Equal("x\n", File.ReadAllText(download + "/sub/b c.txt"));
                 });
             }
             finally
