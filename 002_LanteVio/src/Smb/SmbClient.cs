@@ -86,11 +86,11 @@ namespace LanteVio.Smb
 				else
 				{
 					if (l[0] == "Workgroup")
-						ret.Workgroup = l[2];
+						ret.Workgroup = l[1];
 
 					// A "Server" line overrides the name already read from stderr.
 					if (l[0] == "Server")
-						ret.Name = l[2];
+						ret.Name = l[1];
 				}
 			}
 
@@ -297,7 +297,7 @@ namespace LanteVio.Smb
 		private static string BuildLoginString(SmbLogin login, bool list)
 		{
 			string stringSplit = "'";
-			string shareSplit = "\\\\";
+			string shareSplit = "\\";
 			// Uses anonymous login (-N) unless both user name and password are set.
 			string userNamePassword = string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password) ? "-N" : string.Format("-U {0}{1}%{2}{0}", stringSplit, EscapeSingleQuoted(login.UserName), EscapeSingleQuoted(login.Password));
 			string hostAndShare;
