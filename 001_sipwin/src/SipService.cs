@@ -233,10 +233,13 @@ namespace sipwin
             if (_Client != null)
                 _Client.Dispose();
             // The old client is disposed first, so only one registration with the gateway stays
-            // active.
+            // active. The client registers from its constructor, before the handler is attached,
+            // so a registration that is already answered is reported afterwards.
+            OnStatusChange(SIPClient.Status.Connecting);
             _Client = new SIPClient(new IPEndPoint(_Address, settings.GetSipPort()), settings.UserName, settings.Password, _LocalAddress);
             _Client.OnStatusChange += OnStatusChange;
-            OnStatusChange(SIPClient.Status.Connecting);
+            if (_Client.IsConnected)
+                OnStatusChange(SIPClient.Status.Connected);
 
             #region Invite
             // An incoming call rings and shows early video before it is accepted. The flags are

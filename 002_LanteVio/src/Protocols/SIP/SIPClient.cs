@@ -345,9 +345,9 @@ namespace LanteVio.Protocols.SIP
                 case SIPMessage.SIPCommand.Cancel:
                     SendOk(message);
                     // Send stores each reply in _LastSent, so the last message sent is the cancel
-                    // reply, not the INVITE.
+                    // reply, not the INVITE. The 487 answers the cancelled INVITE.
                     _ActiveCall = null;
-                    SendRequestCancelled(message);
+                    SendRequestCancelled(_InviteMessage);
                     if (OnEnd != null)
                     {
                         OnEnd();
