@@ -36,9 +36,12 @@ namespace sipwin
             Console.WriteLine("sent " + path);
 
             request.Timeout = this.Timeout;
-            WebResponse response = request.GetResponse();
-            StreamReader reader = new StreamReader(response.GetResponseStream());
-            return reader.ReadToEnd();
+            // The response is closed so that its connection is freed for the next request.
+            using (WebResponse response = request.GetResponse())
+            {
+                StreamReader reader = new StreamReader(response.GetResponseStream());
+                return reader.ReadToEnd();
+            }
         }
 
         private string CallUserCgi(string path)
@@ -66,7 +69,13 @@ namespace sipwin
             WebRequest request = WebRequest.Create(uri);
             request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(_UserName + ":" + _Password)));
 
-            return request.GetResponse().GetResponseStream();
+            using (WebResponse response = request.GetResponse())
+            {
+                MemoryStream stream = new MemoryStream();
+                response.GetResponseStream().CopyTo(stream);
+                stream.Position = 0;
+                return stream;
+            }
         }
 
         public Stream GetFile(string path)
