@@ -493,7 +493,7 @@ namespace Stubs
 			message.Via = command == SIPMessage.SIPCommand.Cancel || command == SIPMessage.SIPCommand.Ack ? _Invite.Via
 				: "SIP/2.0/UDP " + LocalAddress + ":" + SipPort + ";rport;branch=" + _Generator.CreateBranch();
 			message.From = _Invite.From;
-			message.To = _InviteTo ?? _Invite.To;
+			message.To = command == SIPMessage.SIPCommand.Cancel ? _Invite.To : _InviteTo ?? _Invite.To;
 			message.CallID = _Invite.CallID;
 			message.CSeq = cseq + " " + SIPMessage.SIPCommandToString(command);
 			message.MaxForwards = "70";
