@@ -443,6 +443,9 @@ namespace LanteVio.Protocols.SIP
                         }
                         if (message.IsResponseTo(SIPMessage.SIPCommand.Invite))
                         {
+                            // The INVITE becomes the dialog only when answered, so a refused one
+                            // leaves a pending door call's INVITE in place.
+                            _InviteMessage = _LastSent;
                             SIPMessage ackMessage = SIPMessage.ResponseTo(message);
                             ackMessage.SetCommand(SIPMessage.SIPCommand.Ack, _LastSent.Uri);
                             Send(ackMessage);
@@ -557,7 +560,7 @@ namespace LanteVio.Protocols.SIP
 
         /// <summary>
         /// Only one outgoing call is allowed at a time. The callee is addressed at the server's IP,
-        /// and the INVITE is kept so that DTMF and EndCall can reuse its Call-ID.
+        /// and the answered INVITE is kept so that DTMF and EndCall can reuse its Call-ID.
         /// </summary>
         public void Invite(SDPPacket sdp, string name)
         {
@@ -579,7 +582,6 @@ namespace LanteVio.Protocols.SIP
 
             message.Subject = "call";
 
-            _InviteMessage = message;
             Send(message);
         }
 
