@@ -4,8 +4,8 @@
 //
 //   mono Gateway.exe USER PASSWORD [HTTP_PORT=80] [SIP_PORT=5060] [CAMERAS=1,2]
 //
-// HTTP (Basic auth on every .cgi, wrong credentials get 401):
-//   ip_get.cgi                 the caller's address
+// HTTP (Basic auth on every user/*.cgi, wrong credentials get 401):
+//   ip_get.cgi                 the caller's address (no credentials needed: sipwin asks it first)
 //   user/camera_list.cgi       "has_cameraN|1" for each camera given on the command line
 //   user/call_log_list.cgi     "id|door|Ddd Mmm dd HH:mm:ss UTC yyyy|imageUrl|videoUrl|STATE" for the
 //                              call log it keeps (three entries at start, one more per door call);
@@ -184,7 +184,7 @@ namespace Stubs
 					int status = 200;
 					string contentType = "text/plain";
 					byte[] body;
-					if (path.EndsWith(".cgi") && !Authorized(headers))
+					if (path.StartsWith("user/") && !Authorized(headers))
 					{
 						status = 401;
 						body = Encoding.ASCII.GetBytes("401 Unauthorized\n");
