@@ -112,6 +112,8 @@ namespace Stubs
 
 		public int LineCount { get { lock (_Lines) return _Lines.Count; } }
 
+		public string[] LinesFrom(int from) { lock (_Lines) return _Lines.Skip(from).ToArray(); }
+
 		private void Print(string line)
 		{
 			Console.WriteLine(line);
