@@ -82,7 +82,8 @@ namespace Tests
                 string text = string.Join("|", form.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
                     .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(form)).Where(v => v != null));
                 lock (Boxes) Boxes.Add(text);
-                Button yes = form.Controls.OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.Yes || b.DialogResult == DialogResult.OK);
+                // The first button is OK or Yes.
+                Button yes = form.Controls.OfType<Button>().FirstOrDefault();
                 form.BeginInvoke(new Action(() => { if (yes != null) yes.PerformClick(); else form.Close(); }));
             }
         }
@@ -253,26 +254,27 @@ namespace Tests
             using (Client client = new Client())
             {
                 client.Connect();
+                client.Ui(() => client.Gui.Tab.SetActiveControl(client.Gui.CallLog));
                 ListView list = client.Ui(() => Controls(client.Gui.CallLog).OfType<ListView>().Single());
-                Assert.True(Client.Until(() => client.Ui(() => list.Items.Count) == 3));
-                // Newest first: entries 3, 2, 1; unviewed bold, with video italic; each with its preview.
-                string[] rows = client.Ui(() => list.Items.Cast<ListViewItem>().Select(i => i.ImageKey + (i.Font.Bold ? "b" : "") + (i.Font.Italic ? "i" : "")).ToArray());
+                Assert.True(Client.Until(() => client.Ui(() => list.Items.Count) == 3), "step 1");
+                // Newest first as laid out: entries 3, 2, 1; unviewed bold, with video italic; each with its preview.
+                string[] rows = client.Ui(() => list.Items.Cast<ListViewItem>().OrderBy(i => i.Position.Y).ThenBy(i => i.Position.X).Select(i => i.ImageKey + (i.Font.Bold ? "b" : "") + (i.Font.Italic ? "i" : "")).ToArray());
                 Assert.Equal(new[] { "3b", "2bi", "1" }, rows);
                 Assert.Equal(3, client.Ui(() => list.LargeImageList.Images.Count));
 
                 client.Ui(() => list.Items[0].Selected = true);
-                Assert.True(Client.Until(() => client.Gateway.CallLog.Single(e => e.ID == 3).State == "VIEWED"));
-                Assert.True(Client.Until(() => client.Ui(() => !list.Items.Cast<ListViewItem>().Single(i => i.ImageKey == "3").Font.Bold)));
+                Assert.True(Client.Until(() => client.Gateway.CallLog.Single(e => e.ID == 3).State == "VIEWED"), "step 2");
+                Assert.True(Client.Until(() => client.Ui(() => !list.Items.Cast<ListViewItem>().Single(i => i.ImageKey == "3").Font.Bold)), "step 3");
 
                 Button delete = client.Ui(() => Buttons(client.Gui.CallLog).Single(b => b.Text == "Löschen"));
                 client.Ui(() => delete.PerformClick());
-                Assert.True(Client.Until(() => client.Gateway.CallLog.All(e => e.ID != 3)));
-                Assert.True(Client.Until(() => client.Ui(() => list.Items.Count) == 2));
+                Assert.True(Client.Until(() => client.Gateway.CallLog.All(e => e.ID != 3)), "step 4");
+                Assert.True(Client.Until(() => client.Ui(() => list.Items.Count) == 2), "step 5");
 
                 Button deleteAll = client.Ui(() => Buttons(client.Gui.CallLog).Single(b => b.Text == "Alle Löschen"));
                 client.Ui(() => deleteAll.PerformClick());
-                Assert.True(Client.Until(() => client.Gateway.CallLog.Count == 0));
-                Assert.True(Client.Until(() => client.Ui(() => list.Items.Count) == 0));
+                Assert.True(Client.Until(() => client.Gateway.CallLog.Count == 0), "step 6");
+                Assert.True(Client.Until(() => client.Ui(() => list.Items.Count) == 0), "step 7");
                 Assert.True(client.Gateway.WaitFor("call_log_del_all.cgi", 1000));
             }
         }
