@@ -125,7 +125,8 @@ namespace sipwin
         {
             StopAudioStream();
 
-            _RingtonePlayer.Stop();
+            // The ringtone may already be stopped, e.g. by minimising the window.
+            StopRingtone();
 
             VlcMedia media = _Instance.CreateMediaFromLocation("rtp://:" + localPort);
             media.SetNetworkCaching(_AudioCache);
