@@ -26,13 +26,13 @@ namespace LanteVio
         }
         public VlcMedia CreateMediaFromLocation(string location)
         {
-            // libVLC takes location strings as UTF-8 bytes.
-            IntPtr handle = VLC.libvlc_media_new_location(_Handle, Encoding.UTF8.GetBytes(location.ToString()));
+            // libVLC takes location strings as NUL-terminated UTF-8 bytes.
+            IntPtr handle = VLC.libvlc_media_new_location(_Handle, Encoding.UTF8.GetBytes(location.ToString() + "\0"));
             return new VlcMedia(handle);
         }
         public VlcMedia CreateMediaFromPath(string path)
         {
-            IntPtr handle = VLC.libvlc_media_new_path(_Handle, Encoding.UTF8.GetBytes(path));
+            IntPtr handle = VLC.libvlc_media_new_path(_Handle, Encoding.UTF8.GetBytes(path + "\0"));
             return new VlcMedia(handle);
         }
         public void SetVolume(int volume)

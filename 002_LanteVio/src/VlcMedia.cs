@@ -28,7 +28,7 @@ namespace LanteVio
         /// </summary>
         public void AddOption(string option)
         {
-            VLC.libvlc_media_add_option(_Handle, Encoding.UTF8.GetBytes(option));
+            VLC.libvlc_media_add_option(_Handle, Encoding.UTF8.GetBytes(option + "\0"));
         }
         public void SetInputRepeat(int value)
         {
