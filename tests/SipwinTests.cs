@@ -140,6 +140,7 @@ namespace Tests
                     var page = ShownPage(form);
                     page.Settings = new Settings { HostName = "", SipPort = 5070 };
                     ssdp.OnAdded += page.AddHost;
+                    ssdp.OnRemoved += page.RemoveHost;
                     var host = All<ComboBox>(page)[0];
                     var ports = All<IntBox>(page);
                     var note = Encoding.UTF8.GetBytes("NOTIFY * HTTP/1.1\r\nNT: " + urn + "\r\nNTS: ssdp:alive\r\n\r\n");
@@ -156,6 +157,10 @@ namespace Tests
                     Assert.All(ports, p => Assert.False(p.Enabled));
                     host.Text = "10.1.2.3";
                     Assert.True(ports[0].Enabled);
+
+                    // A host silent for longer than the advertise time (one minute, shortened here) leaves the list.
+                    typeof(SsdpReceiver).GetField("_MaxAdvertise", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ssdp, TimeSpan.FromMilliseconds(300));
+                    Assert.True(Pump(() => host.Items.Count == 0, 10000));
                 }
             });
         }

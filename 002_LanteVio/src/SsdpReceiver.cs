@@ -29,6 +29,9 @@ namespace LanteVio
             _ShouldStop = false;
             // The SSDP multicast group and port.
             _Socket = MulticastReceiver.Create(new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900)).Client;
+            // The receive timeout wakes the loop, so a device that falls silent is dropped even
+            // when no other announcement arrives.
+            _Socket.ReceiveTimeout = 1000;
             _Thread = new Thread(delegate()
             {
                 EndPoint ep = new IPEndPoint(IPAddress.Any, 1900);
@@ -50,6 +53,10 @@ namespace LanteVio
                             DeleteOld();
                             AddDevice(((IPEndPoint)ep).Address); //overwrite
                         }
+                    }
+                    catch (SocketException ex) when (_ShouldStop == false && (ex.SocketErrorCode == SocketError.TimedOut || ex.SocketErrorCode == SocketError.WouldBlock))
+                    {
+                        DeleteOld();
                     }
                     catch (Exception ex)
                     {
