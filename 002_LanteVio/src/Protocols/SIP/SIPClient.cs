@@ -482,12 +482,13 @@ namespace LanteVio.Protocols.SIP
 
         /// <summary>
         /// The message is recorded as _LastSent so that an Unauthorized response can resend it with
-        /// credentials. Only this overload records it.
+        /// credentials. Only this overload records it, before sending, since the answer may come
+        /// back at once.
         /// </summary>
         public void Send(SIPMessage message)
         {
-            Send(_ServerEndPoint, message);
             _LastSent = message;
+            Send(_ServerEndPoint, message);
         }
 
         public void SendReply(SIPMessage message, SIPMessage original)
