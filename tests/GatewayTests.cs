@@ -119,8 +119,8 @@ namespace Tests
 
         public void Dispose()
         {
-            Sip.Dispose();
-            Ui(() => Application.ExitThread());
+            // As MainClass does it: the services are disposed on the UI thread.
+            Ui(() => { Sip.Dispose(); Application.ExitThread(); });
             _Ui.Join(10000);
             _Udp.Close();
             Gateway.Dispose();
