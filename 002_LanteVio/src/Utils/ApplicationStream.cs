@@ -25,12 +25,8 @@ namespace LanteVio.Utils
 
 		public static string RunAndGetOutputs(string exe, string args, out string stderr)
 		{
-			Process p = Run(exe, args);
-			// stderr is read on its own task so neither pipe can fill up and block the child.
-			var error = p.StandardError.ReadToEndAsync();
-			string output = p.StandardOutput.ReadToEnd();
-			p.WaitForExit();
-			stderr = error.Result;
+			string output;
+			Executer.Execute("/bin/sh", null, out output, out stderr, "-c", exe + " " + args);
 			return output;
 		}
 	}
