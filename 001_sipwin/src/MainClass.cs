@@ -50,7 +50,7 @@ namespace sipwin
             var languageFile = "language.ts";
             Language.Load(Common.GetAbsoluteFileName(languageFile));
             var settingsFile = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "meltenex-gw-client.cfg.xml");
+                Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)).FullName, "meltenex-gw-client.cfg.xml");
             var ssdp = new SsdpReceiver("urn:schemas-upnp-org:device:meltenex:1");
             Settings settings;
             // A missing or unreadable settings file is not fatal: it falls back to empty login
