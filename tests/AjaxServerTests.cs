@@ -170,6 +170,27 @@ namespace Tests
         }
 
         [Fact]
+        public void TypedValue_IsResentAfterNavigatingBack()
+        {
+            TextBox box = new TextBox() { Name = "box" };
+            using (Client client = new Client(s =>
+            {
+                Page one = PageOf(s, box), two = PageOf(s, new Label("second"));
+                one.Name = "One";
+                two.Name = "Two";
+                return new NavigationPage(s, one, one, two);
+            }))
+            {
+                XElement root = client.Post("", "", "");
+                string id = IdEndingWith(root, ".box");
+                Assert.Empty(Items(client.Post(id, "onkeyup", "Bob"), "A"));
+                root = client.Post(IdOfText(root, "Two"), "onclick", "");
+                root = client.Post(IdOfText(root, "One"), "onclick", "");
+                Assert.Contains(Items(root, "A"), a => (string)a.Attribute("I") == id && (string)a.Attribute("N") == "value" && (string)a.Attribute("V") == "Bob");
+            }
+        }
+
+        [Fact]
         public void Alert_ComesBackAsMA_Once()
         {
             Button button = new Button() { Name = "b" };

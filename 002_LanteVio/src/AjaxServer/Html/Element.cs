@@ -122,12 +122,12 @@ namespace LanteVio.AjaxServer.Html
             _TextChanged = true;
         }
 
-        private void Set(string type, string name, string value, bool dom)
+        private void Set(string type, string name, string value, bool dom, bool queue = true)
         {
             SetAttribute attribute = new SetAttribute() { AttributeName = name, Value = value, UpdateDom = dom, Type = type };
             _Attributes.RemoveAll(delegate(SetAttribute a) { return a.Type == type && a.AttributeName == name; });
             _Attributes.Add(attribute);
-            if (_Sent)
+            if (_Sent && queue)
                 _Changes.Add(attribute);
         }
 
@@ -144,11 +144,19 @@ namespace LanteVio.AjaxServer.Html
             return null;
         }
 
+        /// <summary>
+        /// A value sent for an event set with a property is kept as that DOM attribute, unqueued, so
+        /// that a later full send carries what the browser shows.
+        /// </summary>
         internal void Fire(string evt, string value)
         {
             OnEvent handler;
-            if (_Events.TryGetValue(evt ?? "", out handler))
-                handler(value ?? "");
+            if (!_Events.TryGetValue(evt ?? "", out handler))
+                return;
+            SetAttribute set = _Attributes.Find(delegate(SetAttribute a) { return a.Type == "e" && a.AttributeName == evt; });
+            if (set != null && set.Value.StartsWith("this."))
+                Set(null, set.Value.Substring(5), value ?? "", true, false);
+            handler(value ?? "");
         }
 
         /// <summary>
