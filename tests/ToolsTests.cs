@@ -107,7 +107,8 @@ namespace Tests
                 Assert.False(gitB.Commit("nothing to commit"));
             });
             Assert.Equal("two", File.ReadAllText(b + "/f.txt"));
-            Assert.Equal("Ann Other <ann@example.org>|Tester\n", Sh(b, "git log -1 --format='%an <%ae>|%cn'"));
+            Assert.Equal("Ann Other <ann@example.org>|Tester|second\nTester <t@example.org>|Tester|first\n",
+                Sh(b, "git log -2 --format='%an <%ae>|%cn|%s'"));
         }
 
         [Fact]

@@ -39,9 +39,7 @@ namespace LanteVio.Utils
 
         public bool Commit(string message)
         {
-            // The single quotes are passed literally, because arguments are quoted with double
-            // quotes and no shell strips them, so they become part of the message.
-            return Execute("commit", "-m", "'" + message + "'", "--no-edit") == 0;
+            return Execute("commit", "-m", message, "--no-edit") == 0;
         }
 
         public bool Commit(string message, string author)
@@ -49,7 +47,7 @@ namespace LanteVio.Utils
             string result;
             // The author string is joined into the option, for example --author='Name <mail>', and
             // its quotes also reach git unchanged.
-            int ret = Execute(out result, "commit", "-m", "'" + message + "'", "--no-edit", "--author='" + author + "'");
+            int ret = Execute(out result, "commit", "-m", message, "--no-edit", "--author='" + author + "'");
             Console.WriteLine(result);
             return ret == 0;
         }
