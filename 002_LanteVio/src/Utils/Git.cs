@@ -46,7 +46,7 @@ namespace LanteVio.Utils
         {
             string result;
             // The author string is joined into the option, for example --author='Name <mail>', and
-            // its quotes also reach git unchanged.
+            // its quotes reach git unchanged.
             int ret = Execute(out result, "commit", "-m", message, "--no-edit", "--author='" + author + "'");
             Console.WriteLine(result);
             return ret == 0;
