@@ -4,6 +4,7 @@ using LanteVio;
 using System.Windows.Forms;
 using System.Net;
 using System.IO;
+using System.Threading;
 using LanteVio.Protocols.SDP;
 
 namespace sipwin
@@ -104,11 +105,13 @@ namespace sipwin
         /// </summary>
         public void StopVideo()
         {
-            if (_VideoPlayer != null)
+            // A call ended by the gateway stops the video on the SIP thread while CancelCall may
+            // stop it on the UI thread: only the one that takes the player stops it.
+            VlcPlayer player = Interlocked.Exchange(ref _VideoPlayer, null);
+            if (player != null)
             {
-                _VideoPlayer.Stop();
-                _VideoPlayer.Dispose();
-                _VideoPlayer = null;
+                player.Stop();
+                player.Dispose();
             }
 
             if (_SDPFile != null)
