@@ -166,8 +166,13 @@ namespace Tests
                 Assert.Equal("door call sent", client.Gateway.Execute("call"));
                 Assert.True(client.Gateway.WaitFor("180 Ringing", 10000, from));
                 Assert.True(Client.Until(() => client.IsActive(client.Gui.Door) && !client.Ui(() => speak.IsDisabled)));
+                // The ringtone rings until the call is accepted.
+                object media = typeof(SipService).GetField("_Media", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client.Sip);
+                FieldInfo ringtone = typeof(Media).GetField("_RingtonePlayer", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.True(Client.Until(() => ringtone.GetValue(media) != null));
                 client.Click(speak);
                 Assert.True(client.Gateway.WaitFor("door call accepted, client audio port 7078", 10000, from));
+                Assert.True(Client.Until(() => client.Ui(() => ringtone.GetValue(media) == null)));
                 client.Click(speak);
                 Assert.True(client.Gateway.WaitFor("door call ended by the client", 10000, from));
                 Assert.True(Client.Until(() => client.Ui(() => speak.IsDisabled)));
@@ -327,8 +332,10 @@ namespace Tests
             Assert.True(CallListSynchronizer.DoDeleteDeleteAll(logs));
         }
 
-        [Fact]
-        public void CameraListTakesOnlyEnabledCameraLines()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CameraListTakesOnlyEnabledCameraLines(bool byHost)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -347,8 +354,10 @@ namespace Tests
             server.Start();
             try
             {
-                Settings settings = new Settings { HostName = "127.0.0.1", HttpPort = ((IPEndPoint)listener.LocalEndpoint).Port, UserName = "u", Password = "p" };
-                Assert.Equal(new List<int> { 2, 7 }, new CgiAccess(settings).CameraList());
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Settings settings = new Settings { HostName = "127.0.0.1", HttpPort = port, UserName = "u", Password = "p" };
+                CgiAccess cgi = byHost ? new CgiAccess("127.0.0.1", "u", "p", port) : new CgiAccess(settings);
+                Assert.Equal(new List<int> { 2, 7 }, cgi.CameraList());
             }
             finally
             {

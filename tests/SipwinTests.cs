@@ -82,6 +82,8 @@ namespace Tests
                     int accepted = 0;
                     page.OnAccept += () => accepted++;
 
+                    ports[0].Text = "12345678901";   // too large for an int: the default
+                    Assert.Equal(5060, ports[0].Value);
                     texts[0].Text = "bert";
                     ports[0].Text = "5080";
                     buttons[1].PerformClick();   // Verwerfen
@@ -125,6 +127,32 @@ namespace Tests
                     gui.MainForm.Dispose();
                 }
             });
+        }
+
+        [Fact]
+        public void TabWithoutPageSelectsAndSwitches()
+        {
+            OnUi(() =>
+            {
+                using (var tab = new CTab())
+                {
+                    var page = new CameraPage();
+                    tab.AddTab(Resources.BuildButtonTabDoor(), null);
+                    tab.AddTab(Resources.BuildButtonTabCamera(), page);
+                    tab.SetActiveControl(page);
+                    Assert.NotNull(page.Parent);
+                }
+            });
+        }
+
+        [Fact]
+        public void AutoStartOffWithoutEntry()
+        {
+            // The Run key as the README has it created; the entry itself is missing.
+            Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run").Dispose();
+            var autostart = new AutoStart("sipwin tests");
+            autostart.Active = false;
+            Assert.False(autostart.Active);
         }
 
         [Fact]

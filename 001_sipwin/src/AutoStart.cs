@@ -48,8 +48,7 @@ public class AutoStart
 				}
 				else
 				{
-					// DeleteValue throws when the value is missing.
-					key.DeleteValue(_Name);
+					key.DeleteValue(_Name,false);
 				}
 			}
 		}

@@ -76,7 +76,8 @@ namespace sipwin
                         }
                     }
                     // Every page is told its state, the inactive ones as well.
-                    p.Value.onPageActiveChanged(p.Key.IsActive);
+                    if (p.Value != null)
+                        p.Value.onPageActiveChanged(p.Key.IsActive);
                 }
             }
         }
@@ -95,7 +96,8 @@ namespace sipwin
                         _Panel1.Controls.Add(p.Value);
                     }                    
                 }
-                p.Value.onPageActiveChanged(p.Key.IsActive);
+                if (p.Value != null)
+                    p.Value.onPageActiveChanged(p.Key.IsActive);
             }
         }
     }

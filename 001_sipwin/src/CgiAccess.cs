@@ -22,6 +22,8 @@ namespace sipwin
 
         public CgiAccess(string host,string userName, string password, int port)
         {
+            this.Timeout = 10000;
+
             _Host = host;
             _Port = port;
             _UserName = userName;

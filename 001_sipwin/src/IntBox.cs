@@ -18,7 +18,8 @@ namespace sipwin
 		private void HandleTextChanged(object sender,EventArgs e)
 		{
 			// Keeps only digits, so "12a3" becomes 123 and a minus sign is dropped; empty text
-			// falls back to the default.
+			// and a number too large for an int fall back to the default.
+			int number;
 			string txt="";
 			string str=Text;
 			for (int i=0;i<str.Length;i++)
@@ -26,8 +27,8 @@ namespace sipwin
 				char c=str[i];
 				if (char.IsDigit(c)) txt+=c;
 			}
-			if (txt=="") Value=_DefaultValue;
-			else Value=int.Parse(txt);
+			if (!int.TryParse(txt,out number)) Value=_DefaultValue;
+			else Value=number;
 		}
 		/// <summary>default value</summary>
 		public int DefaultValue
