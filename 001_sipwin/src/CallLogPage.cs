@@ -119,8 +119,9 @@ namespace sipwin
 			_List.ItemSelectionChanged+=
 			 delegate(Object s,ListViewItemSelectionChangedEventArgs e)
 			 {
-					 // The event fires for deselection as well, so the log is also marked viewed
-					 // and replayed when a row loses focus.
+					 // The event fires for deselection as well; only the newly selected row is
+					 // marked viewed and played.
+					 if (!e.IsSelected) return;
 					 CallLog log=_Logs[e.Item];
 					 log.SetViewed();
 					 // A log with a video plays the video; otherwise its snapshot URL goes to the
@@ -200,6 +201,7 @@ namespace sipwin
 			{
 				ListViewItem item=_Items[log.ID];
 				_List.Items.Remove(item);
+				_List.LargeImageList.Images.RemoveByKey(item.ImageKey);
 				_Logs.Remove(item);
 				_Items.Remove(log.ID);
 			}

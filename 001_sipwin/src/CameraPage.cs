@@ -18,7 +18,11 @@ namespace sipwin
         {
             Queue<int> list = new Queue<int>(cameras);
 
-            if (_Table != null) Controls.Remove(_Table);
+            if (_Table != null)
+            {
+                Controls.Remove(_Table);
+                _Table.Dispose();
+            }
 
             _Table = new CTable(Orientation.Vertical);
 

@@ -40,6 +40,7 @@ namespace sipwin
             var ia = ImageManipulation.SetColor(image, Color.Black);
             var ii = ImageManipulation.SetColor(image, Color.DarkGray);
             var id = ImageManipulation.SetColor(image, Color.LightGray);
+            image.Dispose();
 
             // Both up and down images are the same, so pressing does not change the look, only the
             // active state does.
@@ -59,6 +60,7 @@ namespace sipwin
             var ia = ImageManipulation.ChangeColor(image, Color.Black, Color.Black, 1);
             var ii = ImageManipulation.ChangeColor(image, Color.Black, Color.DarkGray, 1);
             var id = ImageManipulation.ChangeColor(image, Color.Black, Color.LightGray, 1);
+            image.Dispose();
 
             var button = new CButton(ia, ia, ii, ii, id);
 
@@ -69,8 +71,10 @@ namespace sipwin
         {
             var image = (Bitmap)Image.FromFile(
                 Common.GetAbsoluteFileName("graphic/Icon.png"));
-            // The icon comes from a GDI handle made from the bitmap.
-            return Icon.FromHandle(image.GetHicon());
+            // The icon comes from a GDI handle made from the bitmap; the handle holds its own copy.
+            var icon = Icon.FromHandle(image.GetHicon());
+            image.Dispose();
+            return icon;
         }
 
         public static CButton BuildButtonSpeak()
