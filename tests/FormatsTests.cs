@@ -110,6 +110,7 @@ namespace Tests
         [InlineData(new byte[] { 53, 2, 1, 0 }, typeof(ArgumentException))]
         [InlineData(new byte[] { 57, 1, 0x05 }, typeof(ArgumentException))]
         [InlineData(new byte[] { 55, 0 }, null)]
+        [InlineData(new byte[] { 53, 1, 1, 0, 57, 2, 0x05, 0xDC }, null)] // Pad between options
         [InlineData(new byte[] { 12, 200, (byte)'p', (byte)'c' }, typeof(ArgumentOutOfRangeException))] // runs past the packet
         public void Dhcp_OptionLengthRule(byte[] options, Type error)
         {
@@ -208,31 +209,41 @@ namespace Tests
             File.WriteAllText(script,
                 "using System; using System.IO; using LanteVio.Formats.Pcap;\n" +
                 "Console.WriteLine(TimeZoneInfo.Local.GetUtcOffset(new DateTime(2021, 3, 4)));\n" +
-                "var s = File.Create(\"" + berlin + "\"); new PcapWriter(s).WriteRecord(new PcapRecord { TimeStamp = new DateTime(" + _Time.Ticks + ", DateTimeKind.Utc), TotalLength = 1, Data = new byte[1] }); s.Close();\n" +
+                "var s = File.Create(\"" + berlin + "\"); var w = new PcapWriter(s); var t = new DateTime(" + _Time.Ticks + ", DateTimeKind.Utc);\n" +
+                "w.WriteRecord(new PcapRecord { TimeStamp = t, TotalLength = 1, Data = new byte[1] }); w.WriteRecord(new PcapRecord { TimeStamp = t.ToLocalTime(), TotalLength = 1, Data = new byte[1] }); s.Close();\n" +
                 "using (var r = File.OpenRead(\"" + dumped + "\")) Console.WriteLine(new PcapReader(r).ReadRecord().TimeStamp.ToUniversalTime().ToString(\"o\"));\n");
 
             string[] lines = Run("csharp", "-r:" + typeof(PcapWriter).Assembly.Location + " " + script, "Europe/Berlin").Split('\n');
             Assert.Equal("01:00:00", lines[0]);
             Assert.Equal(_Time.ToString("o"), lines[1]);
-            Assert.StartsWith(_TimeText, Run("tcpdump", "-r " + berlin + " -tt -n"));
+            Assert.All(Run("tcpdump", "-r " + berlin + " -tt -n").Trim().Split('\n'), l => Assert.StartsWith(_TimeText, l));
         }
 
-        [Fact]
-        public void Asf_ListsTopLevelObjects()
+        [Theory]
+        [InlineData(0x32L)]
+        [InlineData(0x80000032L)] // a data object over 2 GB, sparse on disk
+        public void Asf_ListsTopLevelObjects(long dataSize)
         {
-            var stream = new MemoryStream();
-            // Header object: GUID, size, 0 header objects, reserved 1 and 2.
-            stream.Write(Hex.ToByte("3026b2758e66cf11a6d900aa0062ce6c" + "1e00000000000000" + "00000000" + "0102"), 0, 30);
-            // Data object: GUID, size, file id, 0 packets, reserved 0x0101.
-            stream.Write(Hex.ToByte("3626b2758e66cf11a6d900aa0062ce6c" + "3200000000000000" + new string('0', 32) + "0000000000000000" + "0101"), 0, 50);
-            // Simple index object: GUID, size, file id, interval 1 s, max packet count 1, 0 entries.
-            stream.Write(Hex.ToByte("90080033b1e5cf1189f400a0c90349cb" + "3800000000000000" + new string('0', 32) + "8096980000000000" + "01000000" + "00000000"), 0, 56);
-            stream.Position = 0;
+            using (FileStream stream = File.Create(Path.Combine(_Dir, "a.asf")))
+            {
+                // Header object: GUID, size, 0 header objects, reserved 1 and 2.
+                stream.Write(Hex.ToByte("3026b2758e66cf11a6d900aa0062ce6c" + "1e00000000000000" + "00000000" + "0102"), 0, 30);
+                // Data object: GUID, size, file id, 0 packets, reserved 0x0101.
+                stream.Write(Hex.ToByte("3626b2758e66cf11a6d900aa0062ce6c"), 0, 16);
+                stream.Write(BitConverter.GetBytes(dataSize), 0, 8);
+                stream.Write(Hex.ToByte(new string('0', 32) + "0000000000000000" + "0101"), 0, 26);
+                stream.Position = 30 + dataSize;
+                // Simple index object: GUID, size, file id, interval 1 s, max packet count 1, 0 entries.
+                stream.Write(Hex.ToByte("90080033b1e5cf1189f400a0c90349cb" + "3800000000000000" + new string('0', 32) + "8096980000000000" + "01000000" + "00000000"), 0, 56);
+                stream.Position = 0;
 
-            List<Item> items = Handler.GetItems(stream);
+                List<Item> items = Handler.GetItems(stream);
 
-            Assert.Equal(new[] { typeof(Header), typeof(Data), typeof(SimpleIndex) }, items.Select(i => i.GetType()));
-            Assert.Equal(stream.Length, stream.Position);
+                Assert.Equal(new[] { typeof(Header), typeof(Data), typeof(SimpleIndex) }, items.Select(i => i.GetType()));
+                Assert.Equal(stream.Length, stream.Position);
+            }
+            // An object smaller than its own 24-byte head.
+            Assert.Throws<InvalidDataException>(() => Handler.GetItems(new MemoryStream(Hex.ToByte("3626b2758e66cf11a6d900aa0062ce6c" + "1000000000000000"))));
         }
 
         [Fact]

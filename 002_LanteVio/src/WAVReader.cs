@@ -20,14 +20,15 @@ namespace LanteVio
             // Only the 16-byte plain fmt chunk is accepted; extended fmt chunks are rejected here.
             ExpectBytes(new byte[4] { (byte)16, (byte)0, (byte)0, (byte)0 });//wave format size
 
-            // Format fields are read to advance the stream but are not checked, so the data is
-            // taken as is whatever its encoding.
+            // Only 16-bit PCM (format 1) is taken, as the samples are read as 16-bit values.
             ushort format = ReadUInt16();
             ushort channels = ReadUInt16();
             uint samplesPerSecond = ReadUInt32();
             uint averageBytesPerSecond = ReadUInt32();
             ushort blockAlign = ReadUInt16();
             ushort bitsPerSample = ReadUInt16();
+            if (format != 1 || bitsPerSample != 16)
+                throw new FormatException();
 
 
             ExpectBytes(new byte[4] { (byte)'d', (byte)'a', (byte)'t', (byte)'a' });

@@ -24,6 +24,20 @@ namespace LanteVio.Formats.ASF
             }
             Guid guid = new Guid(guidBytes);
             ulong size = reader.ReadUInt64();
+            if (size < 24)
+            {
+                throw new System.IO.InvalidDataException();
+            }
+            if (size - 24 > int.MaxValue)
+            {
+                // Too large for an array, e.g. a data object over 2 GB. No item keeps its data, so
+                // it is skipped and the item built from none.
+                if (stream.Seek((long)(size - 24), SeekOrigin.Current) > stream.Length)
+                {
+                    throw new System.IO.InvalidDataException();
+                }
+                size = 24;
+            }
 
             byte[] data = reader.ReadBytes((int)size - 24);
             if (data.Length != (int)size - 24)
@@ -60,6 +74,12 @@ namespace LanteVio.Formats.ASF
                 Item item = ReadNextItem(stream);
                 if (item == null)
                 {
+                    // An object of another type is passed over; only the end of the stream ends the
+                    // list.
+                    if (stream.CanSeek && stream.Position < stream.Length)
+                    {
+                        continue;
+                    }
                     return items;
                 }
                 items.Add(item);

@@ -34,7 +34,7 @@ namespace LanteVio.Formats.Pcap
 
         public void WriteRecord(PcapRecord record)
         {
-            TimeSpan timeDiff = record.TimeStamp - PcapRecord.UnixTime;
+            TimeSpan timeDiff = record.TimeStamp.ToUniversalTime() - PcapRecord.UnixTime;
             // The cast truncates toward zero, and timestamps before 1970 are not representable.
             uint timestampSeconds = (uint)timeDiff.TotalSeconds;
             // Only millisecond precision survives: 1.2345 s is written as 1 s and 234000 us.

@@ -38,7 +38,7 @@ namespace LanteVio.Protocols.DHCP
             _NetworkAddressLength = buffer[2];
             _Hops = buffer[3];
             _ClientID = ((uint)buffer[7]) << 24 | ((uint)buffer[6]) << 16 | ((uint)buffer[5]) << 8 | buffer[4];
-            _Time = (ushort)(buffer[9] << 8 | buffer[8]);
+            _Time = (ushort)(buffer[8] << 8 | buffer[9]);
             _HasValidIP = (buffer[10] & 0x1) == 0x1;
             _ClientIP = new IPAddress(new byte[] { buffer[12], buffer[13], buffer[14], buffer[15] });
             _OwnIP = new IPAddress(new byte[] { buffer[16], buffer[17], buffer[18], buffer[19] });
@@ -48,10 +48,10 @@ namespace LanteVio.Protocols.DHCP
             Buffer.BlockCopy(buffer, 28, _ClientMAC, 0, _ClientMAC.Length);
             byte[] serverName = new byte[64];
             Buffer.BlockCopy(buffer, 44, serverName, 0, serverName.Length);
-            _ServerName = ASCIIEncoding.ASCII.GetString(serverName).Trim();
+            _ServerName = ASCIIEncoding.ASCII.GetString(serverName).TrimEnd('\0').Trim();
             byte[] filename = new byte[128];
             Buffer.BlockCopy(buffer, 108, filename, 0, filename.Length);
-            _FileName = ASCIIEncoding.ASCII.GetString(filename);
+            _FileName = ASCIIEncoding.ASCII.GetString(filename).TrimEnd('\0');
 
             if (buffer[236] != 99 || buffer[237] != 130 || buffer[238] != 83 || buffer[239] != 99)
             {
@@ -61,6 +61,12 @@ namespace LanteVio.Protocols.DHCP
             while(buffer.Length > index + 2)
             {
                 ExtensionType extensionType = (ExtensionType)buffer[index];
+                if (extensionType == ExtensionType.Pad)
+                {
+                    // Pad is a single byte with no length.
+                    index++;
+                    continue;
+                }
                 byte length = buffer[index + 1];
                 if (buffer.Length - (index + 2) < length)
                 {
