@@ -19,12 +19,12 @@ namespace Tests
 		const string Blz = "10020030", User = "kunde1", Pin = "12345", Account = "1234567890";
 		static readonly string Bookings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bookings.csv");
 
-		// MT940 and Transfer.FromCSV parse with the current culture and the bank texts are German.
+		// Transfer.FromCSV parses with the current culture and the bank texts are German.
 		// Set only on this test's thread, restored afterwards.
-		static T German<T>(Func<T> f)
+		static T InCulture<T>(string name, Func<T> f)
 		{
 			CultureInfo old = Thread.CurrentThread.CurrentCulture;
-			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			Thread.CurrentThread.CurrentCulture = new CultureInfo(name);
 			try
 			{
 				return f();
@@ -47,12 +47,12 @@ namespace Tests
 
 		static List<Transfer> Mt940(string text)
 		{
-			return German(() => new MT940(new StringReader(text)).Transfers.ToList());
+			return InCulture("de-DE", () => new MT940(new StringReader(text)).Transfers.ToList());
 		}
 
 		static List<Transfer> FromCsv(TextReader reader)
 		{
-			return German(() => Transfer.FromCSV(new CSV(reader)));
+			return InCulture("de-DE", () => Transfer.FromCSV(new CSV(reader)));
 		}
 
 		static Transfer Booking(int day, float value, string text, string account = "1122334455")
@@ -154,12 +154,15 @@ namespace Tests
 		{
 			string text = ":61:2601030103DR780,50NTRF\r\n:86:000?20Miete\r\n"
 				+ ":61:2601040104RCR780,50NTRF\r\n:86:000?20Storno Miete\r\n"
-				+ ":61:2601050105CR19,99NTRF\r\n:86:000?20Erstattung\r\n";
+				+ ":61:2601050105CR19,99NTRF\r\n:86:000?20Erstattung\r\n"
+				+ ":61:2601060106D5,00NTRF\r\n:86:000?20Gebuehr\r\n" // no funds code
+				+ ":61:260107CR7,50NTRF\r\n:86:000?20Zins\r\n"; // no entry date
 
 			List<Transfer> transfers = Mt940(text);
 
-			Assert.Equal(new[] { -780.5f, 19.99f }, transfers.Select(t => t.Value));
-			Assert.Equal(new[] { "Miete", "Erstattung" }, transfers.Select(t => t.Text));
+			Assert.Equal(new[] { -780.5f, 19.99f, -5f, 7.5f }, transfers.Select(t => t.Value));
+			Assert.Equal(new[] { "Miete", "Erstattung", "Gebuehr", "Zins" }, transfers.Select(t => t.Text));
+			Assert.Equal(transfers.Select(t => t.Value), InCulture("en-US", () => new MT940(new StringReader(text)).Transfers.Select(t => t.Value).ToList()));
 		}
 
 		[Fact]
@@ -211,6 +214,11 @@ namespace Tests
 			Assert.Contains(rent, merged);
 			Assert.DoesNotContain(second[0], merged);
 			Assert.Equal(merged.OrderBy(t => t.Date).Select(t => t.Date), merged.Select(t => t.Date));
+
+			// Two real bookings alike in every field are both kept, from either list.
+			var twice = new List<Transfer> { Booking(6, -2.5f, "Kaffee"), Booking(6, -2.5f, "Kaffee") };
+			Assert.Equal(2, Transfer.Merge(twice.Take(1), twice).Count);
+			Assert.Equal(2, Transfer.Merge(twice, twice.Take(1)).Count);
 		}
 
 		[Fact]

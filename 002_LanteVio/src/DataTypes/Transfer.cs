@@ -99,15 +99,24 @@ namespace LanteVio.DataTypes
             // starts with yyyyMMdd.
             SortedList<string, Transfer> ret = new SortedList<string, Transfer>();
 
+            // Each key is numbered by its count so far in its own list, so alike bookings within a
+            // list are all kept, and t2 only adds those beyond the count in t1.
             foreach (Transfer transfer in t1)
             {
-                // Two identical entries in t1 make Add throw. Entries in t2 only skip keys that
-                // are already present.
-                ret.Add(BuildKey(transfer), transfer);
+                string key = BuildKey(transfer);
+                int n = 0;
+                while (ret.ContainsKey(key + "|" + n))
+                    n++;
+                ret.Add(key + "|" + n, transfer);
             }
+            Dictionary<string, int> counts = new Dictionary<string, int>();
             foreach (Transfer transfer in t2)
             {
                 string key = BuildKey(transfer);
+                int n;
+                counts.TryGetValue(key, out n);
+                counts[key] = n + 1;
+                key += "|" + n;
                 if (ret.ContainsKey(key))
                 { }
                 else

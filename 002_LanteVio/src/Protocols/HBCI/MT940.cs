@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using LanteVio.DataTypes;
 
@@ -97,30 +98,31 @@ namespace LanteVio.Protocols.HBCI
             // complete.
             _CurrentTransfer = null;
             int year, month, day, v1, v2;
-            // The first ten characters are YYMMDD followed by two more digit pairs that are parsed
-            // but never used.
-            if (position.Length >= 10 && int.TryParse(position.Substring(0, 2), out year) && int.TryParse(position.Substring(2, 2), out month) && int.TryParse(position.Substring(4, 2), out day) && int.TryParse(position.Substring(6, 2), out v1) && int.TryParse(position.Substring(8, 2), out v2))
+            // YYMMDD, then the optional entry date MMDD, whose two digit pairs are parsed but
+            // never used.
+            int dateLength = position.Length > 6 && char.IsDigit(position[6]) ? 10 : 6;
+            if (position.Length >= dateLength && int.TryParse(position.Substring(0, 2), out year) && int.TryParse(position.Substring(2, 2), out month) && int.TryParse(position.Substring(4, 2), out day) && (dateLength == 6 || (int.TryParse(position.Substring(6, 2), out v1) && int.TryParse(position.Substring(8, 2), out v2))))
             {
                 bool income, revoke;
                 string remaining;
-                GetPositionType(position.Substring(10), out income, out revoke, out remaining);
+                GetPositionType(position.Substring(dateLength), out income, out revoke, out remaining);
 
                 // Reversal entries are skipped and leave _CurrentTransfer null, so their ":86:" is
                 // dropped as well.
                 if (revoke) // Nicht nochmal die Sachen einlesen, die eh schon verbucht wurden.
                     return;
 
-                // The amount ends at the first 'N'. For "R123,45NTRF", Substring(1, next-1) gives
-                // "123,45", which skips one leading character before the amount.
+                // The amount ends at the first 'N'. It follows the optional funds code letter: both
+                // "R123,45NTRF" and "123,45NTRF" give "123,45".
                 int next = remaining.IndexOf("N");
                 if (remaining.Length >= 5 && next != -1)
                 {
                     _CurrentTransfer = new Transfer();
                     // The two-digit year is always mapped into 2000–2099.
                     _CurrentTransfer.Date = new DateTime(year + 2000, month, day);
-                    // The parse uses the current culture, so a decimal comma only works under a
-                    // culture that uses comma as its separator.
-                    _CurrentTransfer.Value = float.Parse(remaining.Substring(1, next - 1));
+                    int start = char.IsDigit(remaining[0]) ? 0 : 1;
+                    // MT940 always writes a decimal comma, whatever the reader's culture.
+                    _CurrentTransfer.Value = float.Parse(remaining.Substring(start, next - start), CultureInfo.GetCultureInfo("de-DE"));
                     if (!income)
                         _CurrentTransfer.Value = -_CurrentTransfer.Value;
                 }
