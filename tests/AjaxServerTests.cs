@@ -150,6 +150,15 @@ namespace Tests
         }
 
         [Fact]
+        public void TextArea_IsPassword_MasksTheText()
+        {
+            TextArea area = new TextArea() { Name = "a", IsPassword = true };
+            using (Client client = new Client(s => PageOf(s, area)))
+                Assert.Contains(Items(client.Post("", "", ""), "A"), a => (string)a.Attribute("I") == "r.a" && (string)a.Attribute("T") == "s"
+                    && (string)a.Attribute("N") == "-webkit-text-security" && (string)a.Attribute("V") == "disc");
+        }
+
+        [Fact]
         public void NavigationButton_SendsTheOtherPage()
         {
             using (Client client = new Client(s =>
@@ -250,6 +259,8 @@ namespace Tests
             using (Client client = new Client(s => PageOf(s, list)))
             {
                 XElement first = client.Post("", "", "");
+                // Ok before any item is selected writes nothing and the request still succeeds.
+                client.Post(IdOfText(first, "Ok"), "onclick", "");
                 XElement root = client.Post(Items(first, "E").First(e => (string)e.Attribute("N") == "select").Attribute("I").Value, "onchange", "0");
                 string nameBox = IdEndingWith(first, ".ed-Name");
                 Assert.Contains(Items(root, "A"), a => (string)a.Attribute("I") == nameBox && (string)a.Attribute("V") == "old");

@@ -120,7 +120,7 @@ namespace Tests
             var status = Within(20, () => git.GetStatus()).OrderBy(f => f.FileName).Select(f => f.FileName + " " + f.Staged + "/" + f.Working);
             Assert.Equal("d Nothing/Deleted|m Modified/Modified|n Added/Nothing|u Unknown/Unknown", string.Join("|", status));
             Sh(_Dir, "git mv r r2");
-            Assert.Throws<ArgumentOutOfRangeException>(() => Within(20, () => git.GetStatus()));
+            Assert.Contains(Within(20, () => git.GetStatus()), f => f.FileName.StartsWith("r -> ") && f.Staged == Git.Status.Renamed);
         }
 
         [Fact]
@@ -221,6 +221,8 @@ namespace Tests
                     client.ListFiles(pub, true, (name, size, created, properties) => files[name] = size);
                     Assert.Equal("6 2", files["a.txt"] + " " + files["b c.txt"]);
                     Assert.True(client.CheckForShareAccess(pub));
+                    Assert.True(client.CheckForShareAccess(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "pub" }));
+                    Assert.False(client.CheckForShareAccess(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "pub", UserName = "root", Password = "wrong" }));
                     pub.Share = "locked";
                     Assert.False(client.CheckForShareAccess(pub));
                     client.GetFiles(new SmbClient.SmbLogin { HostName = "127.0.0.1", Share = "pub" });

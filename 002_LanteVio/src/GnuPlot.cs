@@ -177,6 +177,7 @@ public class GnuPlotMemWriter : GnuPlotWriter
 		_Process.StandardInput.Close();
 		string ret = _Process.StandardOutput.ReadToEnd();
 		_Process.WaitForExit();
+		_Process.Dispose();
 
 		return ret;
 	}

@@ -85,7 +85,7 @@ namespace LanteVio
                     }
                 }
             }
-            catch
+            catch (FileNotFoundException)
             {
                 // file not exist
                 list = new List<SettingEntry<T>>();

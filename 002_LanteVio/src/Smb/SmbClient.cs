@@ -117,7 +117,7 @@ namespace LanteVio.Smb
 
 		public void GetFiles(SmbLogin login)
 		{
-			Process p = ApplicationStream.Run("smbclient", BuildLoginString(login, false) + " -c 'prompt; cd Test; recurse; mget *;' -g");
+			using Process p = ApplicationStream.Run("smbclient", BuildLoginString(login, false) + " -c 'prompt; cd Test; recurse; mget *;' -g");
 			StreamReader reader = p.StandardError;
 
 			while (true)
@@ -203,7 +203,7 @@ namespace LanteVio.Smb
 
 			string arguments = BuildLoginString(login, false) + " -c '"+(recurse ? "recurse;" : "")+"ls;' -g";
 
-			Process p = ApplicationStream.Run("smbclient", arguments);
+			using Process p = ApplicationStream.Run("smbclient", arguments);
 			StreamReader reader = p.StandardOutput;
 
 			bool mainRead = true;
@@ -217,13 +217,18 @@ namespace LanteVio.Smb
 				if (nextLine == null)
 					break;
 
-				// Only the first output line is checked for connection errors.
+				// Only the first output line is checked for connection errors; an anonymous login
+				// notice before it is skipped.
 				if (mainRead)
 				{
 					if (nextLine == "tree connect failed: NT_STATUS_ACCESS_DENIED")
 						throw new SmbAccessDeniedException();
 					if (nextLine.Contains("failed (Error NT_STATUS_HOST_UNREACHABLE)"))
 						throw new SmbHostUnreachableException();
+					if (nextLine == "session setup failed: NT_STATUS_LOGON_FAILURE")
+						throw new SmbInvalidLoginException();
+					if (nextLine == "Anonymous login successful")
+						continue;
 
 					mainRead = false;
 				}

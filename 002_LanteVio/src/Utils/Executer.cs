@@ -70,14 +70,14 @@ namespace LanteVio.Utils
 
         public static int Execute(string executable, string directory, params string[] arguments)
         {
-            Process p = Start(executable, directory, false, false, arguments);
+            using Process p = Start(executable, directory, false, false, arguments);
             p.WaitForExit();
             return p.ExitCode;
         }
 
         public static int Execute(string executable, string directory, out string output, params string[] arguments)
         {
-            Process p = Start(executable, directory, true, false, arguments);
+            using Process p = Start(executable, directory, true, false, arguments);
             // Output is read to the end before waiting, so a full pipe cannot block the child
             // while the parent waits.
             output = p.StandardOutput.ReadToEnd();
@@ -87,7 +87,7 @@ namespace LanteVio.Utils
 
         public static int Execute(string executable, string directory, out string output, out string error, params string[] arguments)
         {
-            Process p = Start(executable, directory, true, true, arguments);
+            using Process p = Start(executable, directory, true, true, arguments);
             // Standard error is read on its own task, so neither pipe can fill up and block the child.
             var stderr = p.StandardError.ReadToEndAsync();
             output = p.StandardOutput.ReadToEnd();

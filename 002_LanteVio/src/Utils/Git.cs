@@ -65,7 +65,12 @@ namespace LanteVio.Utils
             Deleted,
             Added,
             Unknown,
-            Nothing
+            Nothing,
+            Renamed,
+            Copied,
+            Unmerged,
+            Ignored,
+            TypeChanged
         }
 
         public class GitFile
@@ -103,6 +108,16 @@ namespace LanteVio.Utils
                     return Status.Added;
                 case ' ':
                     return Status.Nothing;
+                case 'R':
+                    return Status.Renamed;
+                case 'C':
+                    return Status.Copied;
+                case 'U':
+                    return Status.Unmerged;
+                case '!':
+                    return Status.Ignored;
+                case 'T':
+                    return Status.TypeChanged;
                 default:
                     throw new ArgumentOutOfRangeException();
             }

@@ -97,8 +97,7 @@ namespace LanteVio.Utils
             }
             foreach (LogEntry old in temp)
             {
-                if (EntryRemoved != null)
-                    EntryRemoved(old);
+                EntryRemoved?.Invoke(old);
             }
         }
 
@@ -152,16 +151,16 @@ namespace LanteVio.Utils
                 if (_MaxEntries != -1 && _Entries.Count > _MaxEntries)
                     old = _Entries.Dequeue();
             }
-            // Each event is read once for the null check and again for the call, so a handler
-            // removed on another thread in between can raise NullReferenceException.
-            if (EntryAdded != null)
-                EntryAdded(entry);
-            if (old != null && EntryRemoved != null)
-                EntryRemoved(old);
+            // Each event is read once, so a handler removed on another thread cannot leave a null
+            // to call.
+            EntryAdded?.Invoke(entry);
+            if (old != null)
+                EntryRemoved?.Invoke(old);
 
-            // File writes are not locked, so concurrent calls can collide on the file.
+            // File writes are locked, so concurrent calls cannot collide on the file.
             if (!string.IsNullOrEmpty(_LogFile))
-                File.AppendAllText(_LogFile, entry.ToString() + Environment.NewLine);
+                lock (_Entries)
+                    File.AppendAllText(_LogFile, entry.ToString() + Environment.NewLine);
         }
 
         public ICollection<LogEntry> Entries

@@ -96,8 +96,8 @@ namespace LanteVio.AjaxServer.Html
             set
             {
                 _IsPassword = value;
-                // Uses SetAttribute rather than SetDomAttribute, unlike the other properties.
-                SetAttribute("type", _IsPassword ? "password" : "text");
+                // A textarea has no type attribute, so the browser masks the text by style.
+                SetStyle("-webkit-text-security", _IsPassword ? "disc" : "none");
             }
         }
     }

@@ -50,6 +50,8 @@ namespace LanteVio.AjaxServer.Html.Components
                     _Cancel = new Button() { Name = "cancel", Text = "Cancel" };
                     _Ok.ButtonClick += delegate
                     {
+                        if (_Data == null)
+                            return;
                         GetFromElements();
                         if (DataChanged != null)
                             DataChanged();
