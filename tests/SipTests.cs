@@ -123,6 +123,8 @@ namespace Tests
             SIPAuthenticate answer = challenge.Authentificate("Mufasa", "CircleOfLife", "/dir/index.html", "GET");
             Assert.Equal("1949323746fe6a43ef61f9606e7febea", answer.Response);
             Assert.Equal(answer.ToString(), SIPAuthenticate.Parse(answer.ToString()).ToString());
+            SIPAuthenticate padded = SIPAuthenticate.Parse("Digest realm=\"Door, Hall 1\", nonce=\"MTIzNDU2Nzg5MA==\", algorithm=MD5");
+            Assert.Equal(new[] { "Door, Hall 1", "MTIzNDU2Nzg5MA==" }, new[] { padded.Realm, padded.Nonce });
         }
 
         [Fact]

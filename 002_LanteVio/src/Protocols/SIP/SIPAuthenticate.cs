@@ -1,6 +1,7 @@
 using System;
 
 using System.Text;
+using System.Text.RegularExpressions;
 
 using System.Security.Cryptography;
 
@@ -80,14 +81,13 @@ namespace LanteVio.Protocols.SIP
 		{
 			SIPAuthenticate request = new SIPAuthenticate();
 
-			// Splits on spaces and commas, so a quoted value that contains either is broken into
-			// pieces. Pieces with more than one '=' are skipped because their split gives more
-			// than two parts.
-			string[] parts = input.Split(new string[] { " ", ", ", "," }, StringSplitOptions.RemoveEmptyEntries);
+			// Splits on spaces and commas outside quotes, so a quoted value keeps either. Only the
+			// first '=' divides name and value, so a nonce with '=' padding stays whole.
+			string[] parts = Regex.Split(input, "[ ,]+(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)");
 
 			foreach (string tokenPart in parts)
 			{
-				string[] keyConvert = tokenPart.Split(new char[] { '=' });
+				string[] keyConvert = tokenPart.Split(new char[] { '=' }, 2);
 				if (keyConvert.Length == 2)
 				{
 					// removes " marks from the begining and end.
