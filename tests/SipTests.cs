@@ -86,6 +86,16 @@ namespace Tests
             Assert.Equal(new object[] { SIPMessage.SIPCommand.Info, "application/dtmf-relay", "Signal=#\r\nDuration=250\r\n" }, new object[] { second.Command, second.ContentType, second.Body });
             Assert.Null(SIPMessage.ReadNext(reader));
 
+            // Through a proxy: two Via lines, a colon in a value, an unlisted method, a UTF-8 body.
+            string update = SipNet.Text("UPDATE sip:bob@127.0.0.1 SIP/2.0", "Via: SIP/2.0/UDP 10.0.0.9;branch=z9hG4bK2", "Via: SIP/2.0/UDP 127.0.0.1:5061;branch=z9hG4bK1",
+                "Subject: Tür: offen", "Content-Length: 10") + "Tür offen";
+            SIPMessage u = SIPMessage.FromData(Encoding.UTF8.GetBytes(update));
+            Assert.Equal(new object[] { SIPMessage.SIPCommand.Invalid, "Tür: offen", "Tür offen" }, new object[] { u.Command, u.Subject, u.Body });
+            Assert.Equal("SIP/2.0/UDP 10.0.0.9;branch=z9hG4bK2, SIP/2.0/UDP 127.0.0.1:5061;branch=z9hG4bK1", SIPMessage.OkResponseTo(u).Via);
+            Assert.Contains("Content-Length: 10\r\n", Encoding.UTF8.GetString(u.ToData()));
+            reader = new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(update + update)), Encoding.UTF8);
+            Assert.Equal(new[] { "Tür offen", "Tür offen" }, new[] { SIPMessage.ReadNext(reader).Body, SIPMessage.ReadNext(reader).Body });
+
             var gen = new SIPGenerator();
             Assert.Matches("^z9hG4bK[0-9]{9}$", gen.CreateBranch());
             Assert.Matches("^[0-9]{10}$", gen.CreateTag());

@@ -404,7 +404,7 @@ namespace LanteVio.Protocols.SIP
 			}
 			set {
 				// Builds a status line, e.g. Ok gives "SIP/2.0 200 OK". Statuses without text
-				// below, such as 400 or 500, throw.
+				// below, such as Invalid or an unnamed code, throw.
 				CommandRaw = string.Format("SIP/2.0 {0} {1}", (int)value, SIPStatusToString(value));
 			}
 		}
@@ -475,7 +475,8 @@ namespace LanteVio.Protocols.SIP
 				case "REGISTER":
 					return SIPCommand.Register;
 				default:
-					throw new ArgumentOutOfRangeException("command");
+					// A method not listed here, such as UPDATE, is not recognized.
+					return SIPCommand.Invalid;
 			}
 		}
 		
@@ -491,8 +492,14 @@ namespace LanteVio.Protocols.SIP
 					return "Ringing";
 				case SIPStatus.Ok:
 					return "OK";
+				case SIPStatus.BadRequest:
+					return "Bad Request";
 				case SIPStatus.Unauthorized:
 					return "Unauthorized";
+				case SIPStatus.UnsupportedMediaType:
+					return "Unsupported Media Type";
+				case SIPStatus.TemporarilyUnavailable:
+					return "Temporarily Unavailable";
 				case SIPStatus.CallLegTransactionDoesNotExist:
 					return "Call Leg/Transaction Does Not Exist";
 				case SIPStatus.BusyHere:
@@ -500,6 +507,10 @@ namespace LanteVio.Protocols.SIP
 				case SIPStatus.RequestTerminated:
 					// Reason text for 487 differs from the enum name.
 					return "Request Cancelled";
+				case SIPStatus.ServerInternalError:
+					return "Server Internal Error";
+				case SIPStatus.NotImplemented:
+					return "Not Implemented";
 				case SIPStatus.Declined:
 					return "Declined";
 				default:
@@ -557,16 +568,18 @@ namespace LanteVio.Protocols.SIP
 			// The buffer is capped at 4096 chars so a large declared length does not allocate it
 			// all at once; with length 0 the array is empty and the loop below never runs.
 			char[] buf = new char[Math.Min(length, 4096)];
-			while(body.Length < length)
+			int bytes = 0;
+			while(bytes < length)
 			{
-				// Never asks for more than the remaining count, so the reader is left at the start
-				// of the next message. Content-Length is treated as a character count here, not a
-				// byte count.
-				int read = reader.Read(buf, 0, Math.Min(buf.Length, length - body.Length));
+				// Content-Length counts UTF-8 bytes and a char takes at most three, so asking for a
+				// third of the remaining bytes never reads past the body, and the reader is left at
+				// the start of the next message.
+				int read = reader.Read(buf, 0, Math.Max(1, Math.Min(buf.Length, (length - bytes) / 3)));
 				// The stream ended before the declared body arrived, so the message is incomplete.
 				if(read <= 0)
 					throw new SIPMessageException();
 				body.Append(buf, 0, read);
+				bytes = Encoding.UTF8.GetByteCount(body.ToString());
 			}
 			message.Body = body.ToString();
 			
@@ -584,9 +597,9 @@ namespace LanteVio.Protocols.SIP
 				string body = str.Substring(i + split.Length);
 
 				SIPMessage message = Parse(head);
-				// The body must match Content-Length exactly in characters after UTF-8 decoding; a
-				// packet with extra or missing trailing data is rejected.
-				if(message.ContentLength != body.Length)
+				// The body must match Content-Length exactly in UTF-8 bytes; a packet with extra or
+				// missing trailing data is rejected.
+				if(message.ContentLength != Encoding.UTF8.GetByteCount(body))
 					throw new ArgumentOutOfRangeException();
 				message.Body = body;
 				return message;
@@ -609,17 +622,17 @@ namespace LanteVio.Protocols.SIP
 					message.CommandRaw = line;
 					continue;
 				}
-				// Only the exact separator colon-space is accepted; "Via:x" or a value that itself
-				// contains ": " gives a split count other than 2 and throws.
-				string[] split = line.Split(new string[] { ": " }, StringSplitOptions.None);
+				// Only the exact separator colon-space is accepted, and only its first occurrence
+				// divides name and value; a line without it, such as "Via:x", throws.
+				string[] split = line.Split(new string[] { ": " }, 2, StringSplitOptions.None);
 				if(split.Length != 2)
 					throw new SIPMessageException();
 				PropertyAccess propertyAccess;
 				// Header names are matched case-sensitively against the table, and unknown headers
 				// are skipped rather than kept, so they are lost when the message is written
-				// again.
+				// again. Further Via lines are joined to the first with commas, top one first.
 				if(_PropertyAccess.TryGetValue(split[0], out propertyAccess))
-					propertyAccess.SetValue(message, split[1]);
+					propertyAccess.SetValue(message, split[0] == "Via" && message.Via != null ? message.Via + ", " + split[1] : split[1]);
 				else
 					Console.WriteLine("unknown " + line);
 			}
@@ -631,11 +644,11 @@ namespace LanteVio.Protocols.SIP
 		{
 			string str = "";
 			// Content-Length is recomputed from Body on every write, so any value set earlier is
-			// overwritten; a 5-char body always yields "Content-Length: 5".
+			// overwritten; it counts the UTF-8 bytes that ToData sends, so "Tür" yields 4.
 			if(string.IsNullOrEmpty(Body))
 				ContentLength = 0;
 			else
-				ContentLength = Body.Length;
+				ContentLength = Encoding.UTF8.GetByteCount(Body);
 
 			str += CommandRaw + NL;
 			foreach(var kvp in _PropertyAccess)
