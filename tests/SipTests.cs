@@ -187,6 +187,8 @@ namespace Tests
                 Assert.Equal(new object[] { SIPMessage.SIPStatus.Ok, "2 REGISTER" }, new object[] { again.Status, again.CSeq });
                 Assert.True(session.Expires < DateTime.Now.AddSeconds(120));
 
+                // A datagram the registrar cannot read does not stop it.
+                SipNet.Send(phone, serverPort, "OPTIONS sip:127.0.0.1 SIP/2.0\r\nContent-Length: 4\r\n\r\nab");
                 SIPMessage options = ask("OPTIONS", "bob", "3", "Accept: application/sdp");
                 Assert.Equal(SIPMessage.SIPStatus.Ok, options.Status);
                 Assert.Contains("INVITE", options.Allow);
@@ -195,6 +197,10 @@ namespace Tests
 
                 Assert.Equal(SIPMessage.SIPStatus.Trying, ask("INVITE", "bob", "5", "Subject: call").Status);
                 Assert.Equal(SIPMessage.SIPStatus.Ringing, SipNet.Recv(phone).Status);
+                // A second call rings meanwhile; the CANCEL ends only the first.
+                SipNet.Send(phone, serverPort, SipNet.Text("INVITE sip:127.0.0.1 SIP/2.0", "Via: SIP/2.0/UDP 127.0.0.1:" + p + ";rport;branch=z9hG4bK9",
+                    "From: <sip:bob@127.0.0.1>;tag=2", "To: <sip:bob@127.0.0.1>", "Call-ID: c2", "CSeq: 9 INVITE", "Contact: <sip:bob@127.0.0.1:" + p + ">"));
+                Assert.Equal(new[] { SIPMessage.SIPStatus.Trying, SIPMessage.SIPStatus.Ringing }, new[] { SipNet.Recv(phone).Status, SipNet.Recv(phone).Status });
                 Assert.Equal(SIPMessage.SIPStatus.Ok, ask("CANCEL", "bob", "5", "Subject: call").Status);
                 SIPMessage terminated = SipNet.Recv(phone);
                 Assert.Equal(new object[] { SIPMessage.SIPStatus.RequestTerminated, "5 INVITE" }, new object[] { terminated.Status, terminated.CSeq });
@@ -205,7 +211,7 @@ namespace Tests
                 server.Send(session.LastRemoteEndPoint.ToIPEndPoint(), session.CreateInvite(call));
                 SIPMessage invite = SipNet.Recv(phone);
                 Assert.Equal("INVITE sip:bob@127.0.0.1:" + p + " SIP/2.0", invite.CommandRaw);
-                Assert.Equal(call.CallID, invite.CallID);
+                Assert.Equal(new[] { call.CallID, "sip:bob@127.0.0.1" }, new[] { invite.CallID, invite.From });
                 Assert.Equal("CANCEL sip:bob@127.0.0.1:" + p + " SIP/2.0", session.CreateCancel(call).CommandRaw);
                 SIPMessage accept = SIPMessage.OkResponseTo(invite);
                 accept.SetSDPBody(SDPPacket.Parse(SipNet.GatewaySdp));

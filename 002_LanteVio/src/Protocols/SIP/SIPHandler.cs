@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Net;
 
@@ -12,7 +13,8 @@ namespace LanteVio.Protocols.SIP
         private SIPSessionManager _Sessions;
         private SIPServer _Server;
         private LanteVio.GStreamer.GStream _GStream;
-        SIPMessage _InviteMessage;
+        // Each ringing INVITE by its Call-ID, so a CANCEL ends the call it names.
+        Dictionary<string, SIPMessage> _InviteMessages = new Dictionary<string, SIPMessage>();
 
         public event SIPStreamEvent OnStartStream;
 
@@ -120,7 +122,7 @@ namespace LanteVio.Protocols.SIP
                     _Server.Send(remoteEndPoint, SIPMessage.OkResponseTo(message));
                     break;
                 case SIPMessage.SIPCommand.Invite:
-                    _InviteMessage = message;
+                    _InviteMessages[message.CallID] = message;
                     Console.WriteLine("invite");
                     SIPAddress.Parse(message.From);
                     SIPAddress.Parse(message.To);
@@ -141,7 +143,12 @@ namespace LanteVio.Protocols.SIP
                     SIPAddress.Parse(message.To);
                     SIPAddress.Parse(message.Contact);
                     _Server.Send(remoteEndPoint, SIPMessage.OkResponseTo(message));
-                    _Server.Send(remoteEndPoint, SIPMessage.RequestTerminatedResponseTo(_InviteMessage));
+                    SIPMessage invite;
+                    if (_InviteMessages.TryGetValue(message.CallID, out invite))
+                    {
+                        _InviteMessages.Remove(message.CallID);
+                        _Server.Send(remoteEndPoint, SIPMessage.RequestTerminatedResponseTo(invite));
+                    }
                     break;
 
                 case SIPMessage.SIPCommand.Invalid:

@@ -1,3 +1,4 @@
+using System;
 using System.Net.Sockets;
 using System.Net;
 
@@ -30,20 +31,28 @@ namespace LanteVio.Protocols.SIP
             IPEndPoint localEndPoint = null;
             while (true)
             {
-                byte[] buffer = _Udp.Receive(ref localEndPoint);
+                // A failed receive or message is reported and the loop goes on with the next one.
+                try
+                {
+                    byte[] buffer = _Udp.Receive(ref localEndPoint);
 
-                SIPMessage message = SIPMessage.FromData(buffer);
-                if (message != null)
-                {
-                    _Handler.OnMessage(localEndPoint, _LocalEndPoint, message);
-                }
-                else if (OnInvalidPacket != null)
-                {
-                    byte[] response = OnInvalidPacket(buffer);
-                    if (response != null)
+                    SIPMessage message = SIPMessage.FromData(buffer);
+                    if (message != null)
                     {
-                        _Udp.Send(response, response.Length, localEndPoint);
+                        _Handler.OnMessage(localEndPoint, _LocalEndPoint, message);
                     }
+                    else if (OnInvalidPacket != null)
+                    {
+                        byte[] response = OnInvalidPacket(buffer);
+                        if (response != null)
+                        {
+                            _Udp.Send(response, response.Length, localEndPoint);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.Message);
                 }
             }
         }

@@ -66,7 +66,6 @@ namespace LanteVio.Protocols.SIP
             message.From = LocalName.ToString();
             message.To = RemoteName.ToString();
             message.MaxForwards = "70";
-            message.From = "<sip:sip@localhost>";
             message.Contact = RemoteName.ToString();
             return message;
         }
