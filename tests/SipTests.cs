@@ -236,6 +236,37 @@ namespace Tests
         }
 
         [Fact]
+        public void ClientAddressesItsCallAndKeepsReceiving()
+        {
+            using (var server = SipNet.Udp())
+            using (var client = new SIPClient(new IPEndPoint(IPAddress.Loopback, SipNet.Port(server)), "tuer", "geheim", "127.0.0.1"))
+            {
+                var at = new IPEndPoint(IPAddress.Any, 0);
+                Func<SIPMessage> recv = () => SIPMessage.FromData(server.Receive(ref at));
+                Action<string> send = text => SipNet.Send(server, at.Port, text);
+                send(SIPMessage.OkResponseTo(recv()).ToString());
+                Assert.True(SpinWait.SpinUntil(() => client.IsConnected, 5000));
+
+                // A call the client places: INFO and BYE go from the client to the callee's tag.
+                client.Invite(SDPPacket.Parse(SipNet.GatewaySdp), "3");
+                SIPMessage invite = recv(), ok = SIPMessage.OkResponseTo(invite);
+                ok.To += ";tag=99";
+                send(ok.ToString());
+                Assert.Equal(SIPMessage.SIPCommand.Ack, recv().Command);
+                client.SendDTMF('5');
+                SIPMessage info = recv();
+                client.EndCall();
+                foreach (SIPMessage m in new[] { info, recv() })
+                    Assert.Equal(new[] { invite.From, "<sip:3@127.0.0.1>;tag=99" }, new[] { m.From, m.To });
+
+                // A datagram the client cannot read does not stop it.
+                send("OPTIONS sip:tuer@127.0.0.1 SIP/2.0\r\nContent-Length: 4\r\n\r\nab");
+                send(SipNet.Text("OPTIONS sip:tuer@127.0.0.1 SIP/2.0", "Via: SIP/2.0/UDP 127.0.0.1;branch=z9hG4bK7", "Call-ID: o1", "CSeq: 1 OPTIONS"));
+                Assert.Equal(SIPMessage.SIPStatus.Ok, recv().Status);
+            }
+        }
+
+        [Fact]
         public void ConverterRelaysTcpPhoneToUdpServer()
         {
             using (var server = SipNet.Udp())

@@ -234,8 +234,9 @@ namespace LanteVio.Protocols.SIP
                     DateTime dtNow = DateTime.Now;
 
                     TimeSpan tsLastRegister = dtNow - _LastRegister;
-                    // Integer division: an odd _Expire such as 61 gives 30, not 30.5.
-                    if (tsLastRegister.TotalSeconds > _Expire / 2)
+                    // Integer division: an odd _Expire such as 61 gives 30, not 30.5. With _Expire 0,
+                    // set by Dispose to unregister, nothing is renewed any more.
+                    if (_Expire > 0 && tsLastRegister.TotalSeconds > _Expire / 2)
                     {
                         _LastRegister = dtNow;
                         SendRegister();
@@ -248,10 +249,15 @@ namespace LanteVio.Protocols.SIP
 
                     TimeSpan tsRemaining = _LastRegister.AddSeconds(_Expire / 2) - DateTime.Now;
                     // A wait is made only for a positive remainder; a due or overdue renewal loops
-                    // straight back to send.
+                    // straight back to send. After Dispose's unregister the wait lasts until its
+                    // signal.
                     if (tsRemaining.TotalSeconds > 0)
                     {
                         _TimerEvent.WaitOne(tsRemaining);
+                    }
+                    else if (_Expire == 0)
+                    {
+                        _TimerEvent.WaitOne();
                     }
                 }
                 catch (Exception ex)
@@ -269,15 +275,15 @@ namespace LanteVio.Protocols.SIP
 
         /// <summary>
         /// Receive loop. Datagrams whose source address differs from the server's are dropped; the
-        /// port is not compared. An exception ends the thread for good, and after that no more
-        /// messages are handled.
+        /// port is not compared. An exception drops only the message at hand; the loop ends when
+        /// Dispose clears _ShouldRun and closes the socket.
         /// </summary>
         private void Run()
         {
-            try
+            IPEndPoint endPoint = null;
+            while (_ShouldRun)
             {
-                IPEndPoint endPoint = null;
-                while (_ShouldRun)
+                try
                 {
                     byte[] data = _Udp.Receive(ref endPoint);
                     if (!IsFromServer(endPoint))
@@ -290,13 +296,13 @@ namespace LanteVio.Protocols.SIP
                         OnMessage(endPoint, sipMessage);
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                if (_ShouldRun)
+                catch (Exception ex)
                 {
-                    Thread.Sleep(1);
-                    Console.WriteLine(ex.StackTrace);
+                    if (_ShouldRun)
+                    {
+                        Thread.Sleep(1);
+                        Console.WriteLine(ex.StackTrace);
+                    }
                 }
             }
 
@@ -444,8 +450,12 @@ namespace LanteVio.Protocols.SIP
                         if (message.IsResponseTo(SIPMessage.SIPCommand.Invite))
                         {
                             // The INVITE becomes the dialog only when answered, so a refused one
-                            // leaves a pending door call's INVITE in place.
+                            // leaves a pending door call's INVITE in place. It is held as an
+                            // incoming one is, From the callee with its tag and To this user, so
+                            // that DTMF and EndCall address both kinds of call alike.
                             _InviteMessage = _LastSent;
+                            _InviteMessage.From = message.To;
+                            _InviteMessage.To = "<sip:" + _SipID + "@" + _LocalAddress + ">";
                             SIPMessage ackMessage = SIPMessage.ResponseTo(message);
                             ackMessage.SetCommand(SIPMessage.SIPCommand.Ack, _LastSent.Uri);
                             Send(ackMessage);
@@ -607,8 +617,7 @@ namespace LanteVio.Protocols.SIP
             {
                 SIPMessage message = BuildRequest(SIPMessage.SIPCommand.Info, _InviteMessage.CallID);
                 message.To = _InviteMessage.From;
-                // For an outgoing call _InviteMessage.To has no tag, so the local tag added here
-                // becomes the From tag.
+                // _InviteMessage.To has no tag, so the local tag added here becomes the From tag.
                 message.From = _InviteMessage.To + ";tag=" + _Tag;
                 message.SetDTMFBody(key);
                 Send(message);
