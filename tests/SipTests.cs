@@ -146,6 +146,7 @@ namespace Tests
             Assert.Equal(new[] { 0, 101 }, audio.CodecTypes);
             Assert.Equal("fmtp:96 packetization-mode=1", sdp.MediaAttributes[1].Attributes[1]);
             Assert.Equal(SipNet.GatewaySdp, sdp.ToString());
+            Assert.Equal(SipNet.GatewaySdp, SDPPacket.Parse(SipNet.GatewaySdp.Replace("\r\n", "\n")).ToString());
             Assert.Throws<ArgumentOutOfRangeException>(() => SDPPacket.Parse("v=0\r\nm=audio x RTP/AVP 0\r\n"));
         }
     }
@@ -293,7 +294,7 @@ namespace Tests
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 SIPMessage relayed = SIPMessage.FromData(server.Receive(ref from));
                 Assert.Equal("REGISTER sip:127.0.0.1:" + SipNet.Port(server) + " SIP/2.0", relayed.CommandRaw);
-                Assert.Equal("SIP/2.0/UDP 127.0.0.1;rport;branch=z9hG4bK1", relayed.Via);
+                Assert.Equal("SIP/2.0/UDP 127.0.0.1:" + from.Port + ";rport;branch=z9hG4bK1", relayed.Via);
                 Assert.Equal("sip:bob@127.0.0.1:" + from.Port + ";transport=udp", relayed.Contact);
 
                 SIPMessage ok = SIPMessage.OkResponseTo(relayed);
@@ -309,6 +310,14 @@ namespace Tests
                 // A Contact without angle brackets and parameters is relayed too.
                 send("OPTIONS", "sip:bob@10.0.0.5:5060");
                 Assert.Equal("sip:bob@10.0.0.5:5060;transport=UDP", SIPMessage.FromData(server.Receive(ref from)).Contact);
+
+                // Host names in the request line, From and To pass through.
+                byte[] named = Encoding.UTF8.GetBytes(SipNet.Text("OPTIONS sip:door@gw.example SIP/2.0", "Via: SIP/2.0/TCP 127.0.0.1:" + phonePort + ";branch=z9hG4bK2",
+                    "From: <sip:bob@gw.example>;tag=2", "To: <sip:door@gw.example>", "Call-ID: 2", "CSeq: 1 OPTIONS", "Content-Length: 0"));
+                stream.Write(named, 0, named.Length);
+                SIPMessage m = SIPMessage.FromData(server.Receive(ref from));
+                Assert.Equal("OPTIONS sip:door@gw.example SIP/2.0", m.CommandRaw);
+                Assert.StartsWith("<sip:door@gw.example>", m.To);
             }
         }
 

@@ -264,10 +264,9 @@ namespace LanteVio
                         {
                             Console.WriteLine(part);
                         }
-                        // Assumes the SIP host is a literal IP address; a host name makes
-                        // IPAddress.Parse throw, and a null parse result throws here, and either
-                        // ends up in the caller's generic catch.
-                        if (IPAddress.Parse(addr.HostName).Equals(oldAddress.Address))
+                        // A host name is no endpoint of ours and passes through as it is.
+                        IPAddress host;
+                        if (IPAddress.TryParse(addr.HostName, out host) && host.Equals(oldAddress.Address))
                         {
                             if (addr.HostPortSpecified && addr.HostPort == oldAddress.Port || addr.HostPortSpecified == false)
                             {
@@ -341,10 +340,11 @@ namespace LanteVio
                             {
                                 // The Via host is replaced and the text after the first ';'
                                 // (branch, rport and so on) is kept; a Via without parameters
-                                // keeps its original host and transport.
+                                // keeps its original host and transport. A request's Via names
+                                // our UDP port, where the server's responses must come back.
                                 if (isRequest)
                                 {
-                                    message.Via = "SIP/2.0/UDP " + LocalHostName + message.Via.Substring(viaParamIndex);
+                                    message.Via = "SIP/2.0/UDP " + LocalHostName + ":" + LocalUdpEndPoint.Port + message.Via.Substring(viaParamIndex);
                                 }
                                 else
                                 {
@@ -378,7 +378,7 @@ namespace LanteVio
                         // datagram.
                         Udp.Send(data, data.Length, EndPoint);
                     }
-                    catch (SocketException)
+                    catch (Exception ex) when (ex is SocketException || ex is IOException)
                     {
                         CloseAll();
                         break;
@@ -453,7 +453,7 @@ namespace LanteVio
                         outS.Write(buffer, 0, buffer.Length);
                         outS.Flush();
                     }
-                    catch (SocketException)
+                    catch (Exception ex) when (ex is SocketException || ex is IOException)
                     {
                         CloseAll();
                         break;

@@ -63,6 +63,7 @@ namespace LanteVio.Protocols.RTP
                         lastSent = DateTime.Now;
                     }
                 }
+                sender.Close();
             });
             _Thread.Start();
         }

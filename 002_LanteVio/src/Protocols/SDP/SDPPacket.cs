@@ -196,7 +196,7 @@ namespace LanteVio.Protocols.SDP
             item.MediaAttributes = new List<MediaAttribute>();
 
             MediaAttribute media = null;
-            string[] lines = packet.Split(new string[] { "\r\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = packet.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var line in lines)
             {
                 int pos = line.IndexOf('=');
