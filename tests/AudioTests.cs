@@ -108,6 +108,38 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void VlcVersionVolumeAndDisposeReachLibvlc()
+        {
+            // libvlc's own version string is read, not freed; the volume goes to a player.
+            Assert.StartsWith("3.", System.Runtime.InteropServices.Marshal.PtrToStringAnsi(VLC.libvlc_get_version()));
+            using (var vlc = VlcInstance.CreateRaw())
+            using (var media = vlc.CreateMediaFromPath("/dev/null"))
+            using (var player = media.CreatePlayer())
+                vlc.SetVolume(player, 50);
+
+            // A playing stream ends when the video player is disposed: libvlc closes its HTTP connection.
+            var web = new TcpListener(IPAddress.Loopback, 0);
+            web.Start();
+            var video = new VlcVideoPlayer(IntPtr.Zero);
+            video.Play("http://127.0.0.1:" + ((IPEndPoint)web.LocalEndpoint).Port + "/door.wav");
+            var accept = web.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(10000));
+            using (TcpClient conn = accept.Result)
+            {
+                byte[] wav = Wav(new short[8000]);
+                BitConverter.GetBytes(int.MaxValue).CopyTo(wav, 40); // an endless data chunk keeps libvlc reading
+                var s = conn.GetStream();
+                s.Write(Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\n\r\n"), 0, 19);
+                s.Write(wav, 0, wav.Length);
+                System.Threading.Thread.Sleep(1000);
+                conn.ReceiveTimeout = 10000;
+                video.Dispose();
+                while (s.Read(wav, 0, wav.Length) > 0) { }
+            }
+            web.Stop();
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

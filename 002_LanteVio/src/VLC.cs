@@ -10,10 +10,11 @@ using System.Runtime.InteropServices;
 public static class VLC
 {
 	/// <summary>
-	/// The returned string is marshalled as an ANSI string; the text is null when no error is set.
+	/// Both return libvlc's own string, which must not be freed: read it with
+	/// Marshal.PtrToStringAnsi. The error message is zero when no error is set.
 	/// </summary>
-	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)][return:MarshalAs(UnmanagedType.LPStr)] public static extern string libvlc_errmsg();
-	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)][return:MarshalAs(UnmanagedType.LPStr)] public static extern string libvlc_get_version();
+	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern IntPtr libvlc_errmsg();
+	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern IntPtr libvlc_get_version();
 	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern IntPtr libvlc_new(int argc, [MarshalAs(UnmanagedType.LPArray,ArraySubType=UnmanagedType.LPStr)] string[] argv);
 	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern void libvlc_release(IntPtr instance);
 	/// <summary>

@@ -35,9 +35,9 @@ namespace LanteVio
             IntPtr handle = VLC.libvlc_media_new_path(_Handle, Encoding.UTF8.GetBytes(path + "\0"));
             return new VlcMedia(handle);
         }
-        public void SetVolume(int volume)
+        public void SetVolume(VlcPlayer player, int volume)
         {
-            VLC.libvlc_audio_set_volume(_Handle, volume);   
+            VLC.libvlc_audio_set_volume(player.Handle, volume);
         }
 
 

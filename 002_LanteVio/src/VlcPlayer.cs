@@ -20,6 +20,7 @@ namespace LanteVio
         {
             VLC.libvlc_media_player_release(_Handle);
         }
+        internal IntPtr Handle { get { return _Handle; } }
         public IntPtr HWnd { set { VLC.libvlc_media_player_set_hwnd(_Handle, value); } }
         public uint XWnd { set { VLC.libvlc_media_player_set_xwindow(_Handle, value); } }
         public void SetControl(IntPtr handle)

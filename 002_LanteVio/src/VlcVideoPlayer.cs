@@ -40,7 +40,7 @@ namespace LanteVio
 
         public void Dispose()
         {
-            // Only the instance is released here; call Stop first to release the player and media.
+            Stop();
             _Vlc.Dispose();
         }
     }
