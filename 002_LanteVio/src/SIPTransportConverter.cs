@@ -330,8 +330,9 @@ namespace LanteVio
                         }
                         Via = message.Via;
 
-                        // A real command means a request; responses parse as Invalid.
-                        bool isRequest = message.Command != SIPMessage.SIPCommand.Invalid;
+                        // Only a response starts with the SIP version; any method, listed or not,
+                        // means a request.
+                        bool isRequest = !message.CommandRaw.StartsWith("SIP");
 
                         if (message.Via != null)
                         {
@@ -418,9 +419,9 @@ namespace LanteVio
                             break;
                         }
 
-                        // The variable is named isResponse but is true for requests, because only
-                        // responses parse as Invalid.
-                        bool isResponse = message.Command != SIPMessage.SIPCommand.Invalid;
+                        // The variable is named isResponse but is true for requests, which do not
+                        // start with the SIP version.
+                        bool isResponse = !message.CommandRaw.StartsWith("SIP");
                         if (message.Via != null)
                         {
                             int viaParamIndex = message.Via.IndexOf(";");
