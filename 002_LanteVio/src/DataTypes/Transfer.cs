@@ -93,6 +93,15 @@ namespace LanteVio.DataTypes
             return t.Date.Year.ToString() + t.Date.Month.ToString().PadLeft(2, '0') + t.Date.Day.ToString().PadLeft(2, '0') + "|" + t.Value + "|" + t.AccountBlz + "|" + t.AccountNumber + "|" + t.Text.Replace(" ", "").Replace(Environment.NewLine, "");
         }
 
+        private static string NumberedKey(Transfer t, Dictionary<string, int> counts)
+        {
+            string key = BuildKey(t);
+            int n;
+            counts.TryGetValue(key, out n);
+            counts[key] = n + 1;
+            return key + "|" + n;
+        }
+
         public static List<Transfer> Merge(IEnumerable<Transfer> t1, IEnumerable<Transfer> t2)
         {
             // The list is sorted by key, so the result is ordered by date first because the key
@@ -101,22 +110,15 @@ namespace LanteVio.DataTypes
 
             // Each key is numbered by its count so far in its own list, so alike bookings within a
             // list are all kept, and t2 only adds those beyond the count in t1.
+            Dictionary<string, int> counts = new Dictionary<string, int>();
             foreach (Transfer transfer in t1)
             {
-                string key = BuildKey(transfer);
-                int n = 0;
-                while (ret.ContainsKey(key + "|" + n))
-                    n++;
-                ret.Add(key + "|" + n, transfer);
+                ret.Add(NumberedKey(transfer, counts), transfer);
             }
-            Dictionary<string, int> counts = new Dictionary<string, int>();
+            counts.Clear();
             foreach (Transfer transfer in t2)
             {
-                string key = BuildKey(transfer);
-                int n;
-                counts.TryGetValue(key, out n);
-                counts[key] = n + 1;
-                key += "|" + n;
+                string key = NumberedKey(transfer, counts);
                 if (ret.ContainsKey(key))
                 { }
                 else
