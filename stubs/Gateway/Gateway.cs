@@ -1,4 +1,4 @@
-// Gateway: a stand-in for the door-intercom gateway that sipwin (001_sipwin) talks to, for trying
+// Gateway: a stand-in for the door-intercom gateway that sipwin talks to, for trying
 // sipwin and for its tests on one machine. It is not the device: it answers only what sipwin's
 // CgiAccess, CallListSynchronizer and SIPClient ask for, on 127.0.0.1.
 //
