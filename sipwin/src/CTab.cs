@@ -12,7 +12,7 @@ namespace sipwin
         private delegate void SetActiveControlDelegate(Page control);
 
         private List<KeyValuePair<CButton, Page>> _Pages;
-        private Control _Panel1;
+        private Control _PagePanel;
         private CList _Buttons;
         
         public CTab()
@@ -23,14 +23,14 @@ namespace sipwin
         public CTab(Orientation orientation)
         {
             Dock = DockStyle.Fill;
-            _Panel1 = new Control();
-            _Panel1.Dock = DockStyle.Fill;
+            _PagePanel = new Control();
+            _PagePanel.Dock = DockStyle.Fill;
             _Pages = new List<KeyValuePair<CButton, Page>>();
             _Buttons = new CList(orientation);
             _Buttons.Dock = DockStyle.Fill;
 
             var table = new CTable(orientation == Orientation.Horizontal ? Orientation.Vertical : Orientation.Horizontal);
-            table.AddControls(70, _Panel1);
+            table.AddControls(70, _PagePanel);
             table.AddControls(30, _Buttons);
             Controls.Add(table);
         }                
@@ -68,11 +68,11 @@ namespace sipwin
                     p.Key.IsActive = p.Value == control;
                     if (p.Key.IsActive)
                     {
-                        _Panel1.Controls.Clear();
+                        _PagePanel.Controls.Clear();
                         if (p.Value != null)
                         {
                             p.Value.Dock = DockStyle.Fill;
-                            _Panel1.Controls.Add(p.Value);
+                            _PagePanel.Controls.Add(p.Value);
                         }
                     }
                     // Every page is told its state, the inactive ones as well.
@@ -89,11 +89,11 @@ namespace sipwin
                 p.Key.IsActive = p.Key == button;
                 if (p.Key.IsActive)
                 {
-                    _Panel1.Controls.Clear();
+                    _PagePanel.Controls.Clear();
                     if (p.Value != null)
                     {
                         p.Value.Dock = DockStyle.Fill;
-                        _Panel1.Controls.Add(p.Value);
+                        _PagePanel.Controls.Add(p.Value);
                     }                    
                 }
                 if (p.Value != null)
