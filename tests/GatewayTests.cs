@@ -327,9 +327,9 @@ namespace Tests
             List<CallLog> logs = new[] { "1|1|Sun Dec 13 12:05:57 UTC 2026|a||OK", "2|1|Sun Dec 13 12:06:57 UTC 2026|a||VIEWED" }
                 .Select(CallLog.FromLine).ToList();
             logs[0].SetDeleted();
-            Assert.False(CallListSynchronizer.DoDeleteDeleteAll(logs));
+            Assert.False(CallListSynchronizer.DoDeleteAll(logs));
             logs[1].SetDeleted();
-            Assert.True(CallListSynchronizer.DoDeleteDeleteAll(logs));
+            Assert.True(CallListSynchronizer.DoDeleteAll(logs));
         }
 
         [Theory]

@@ -32,7 +32,7 @@ namespace sipwin
                     {
                         try
                         {
-                            if (origReceived.Count > 0 && DoDeleteDeleteAll(origReceived))
+                            if (origReceived.Count > 0 && DoDeleteAll(origReceived))
                             {
                                 Console.WriteLine("delete all");
                                 cgi.CallLogDeleteAll();
@@ -119,9 +119,9 @@ namespace sipwin
 
                             foreach (CallLog log in origReceived)
                             {
-                                CallLog orgCall = items.Find(obj => obj.ID == log.ID);
+                                CallLog current = items.Find(obj => obj.ID == log.ID);
 
-                                if (orgCall == null)
+                                if (current == null)
                                 {
                                     removed.Add(log);
                                 }
@@ -155,7 +155,7 @@ namespace sipwin
             _Thread.Start();
         }
 
-        public static bool DoDeleteDeleteAll(List<CallLog> calls)
+        public static bool DoDeleteAll(List<CallLog> calls)
         {
             return calls.TrueForAll(obj => obj.DeletePending);
         }
