@@ -433,24 +433,24 @@ namespace sipwin
 
         private SDPPacket.MediaAttribute CreateVideoAttribute()
         {
-            SDPPacket.MediaAttribute audio = new SDPPacket.MediaAttribute();
-            audio.Attributes = new List<string>();
-            audio.Attributes.Add("rtpmap:96 H264/90000");
-            audio.Attributes.Add("fmtp:96 packetization-mode=1; sprop-parameter-sets=Z0IAHqtAoPyA,aM44gA==");
-            audio.MediaType = SDPPacket.MediaAttribute.Media.Video;
-            audio.TransportType = SDPPacket.MediaAttribute.Transport.RTP;
-            audio.CodecTypes = new List<int>();
-            audio.CodecTypes.Add(96);
+            SDPPacket.MediaAttribute video = new SDPPacket.MediaAttribute();
+            video.Attributes = new List<string>();
+            video.Attributes.Add("rtpmap:96 H264/90000");
+            video.Attributes.Add("fmtp:96 packetization-mode=1; sprop-parameter-sets=Z0IAHqtAoPyA,aM44gA==");
+            video.MediaType = SDPPacket.MediaAttribute.Media.Video;
+            video.TransportType = SDPPacket.MediaAttribute.Transport.RTP;
+            video.CodecTypes = new List<int>();
+            video.CodecTypes.Add(96);
             if (_Settings.GetRtpVideoPort() != 0)
             {
-                audio.Port = -1;
+                video.Port = -1;
             }
             else
             {
-                audio.Port = 9078;
+                video.Port = 9078;
             }
 
-            return audio;
+            return video;
         }
 
         private void AcceptCall()
