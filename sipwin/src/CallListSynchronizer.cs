@@ -90,8 +90,7 @@ namespace sipwin
                                         if (index != -1)
                                         {
                                             string sub = orig.Substring(index + settings.HostName.Length + 1);
-                                            Image image = Image.FromStream(cgi.GetFile(sub));
-                                            log.Preview = image;
+                                            log.Preview = Image.FromStream(cgi.GetFile(sub));
                                         }
                                     }
                                     catch { }

@@ -15,7 +15,7 @@ namespace sipwin
         /// </summary>
         private static CButton BuildButton(string name)
         {
-            var button = new CButton(
+            return new CButton(
                 Image.FromFile(
                     Common.GetAbsoluteFileName("graphic/Button_" + name + "-active.png")),
                 Image.FromFile(
@@ -26,7 +26,6 @@ namespace sipwin
                     Common.GetAbsoluteFileName("graphic/Button_" + name + "-active_touch.png")),
                 Image.FromFile(
                     Common.GetAbsoluteFileName("graphic/Button_" + name + "-dis.png")));
-            return button;
         }
 
         /// <summary>
@@ -62,9 +61,7 @@ namespace sipwin
             var id = ImageManipulation.ChangeColor(image, Color.Black, Color.LightGray, 1);
             image.Dispose();
 
-            var button = new CButton(ia, ia, ii, ii, id);
-
-            return button;
+            return new CButton(ia, ia, ii, ii, id);
         }
 
         public static Icon BuildIcon()
