@@ -64,7 +64,7 @@ namespace sipwin
                 Console.WriteLine(ex.Message + Environment.NewLine + ex.StackTrace);
                 settings = new Settings();
                 settings.HostName = "";
-                settings.SipPort = 5060;
+                settings.SipPort = Settings.DefaultSipPort;
                 settings.UserName = "";
                 settings.Password = "";
             }

@@ -63,11 +63,11 @@ namespace sipwin
 			// These defaults are what CheckHostPort restores for a listed gateway. A value of 0
 			// for the RTP ports means no fixed port; SipService then sends no unicast request and
 			// lets the SDP carry the port.
-			_SipPort.DefaultValue = 5060;
-            _HttpPort.DefaultValue = 80;
-            _RtpVideoPort.DefaultValue = 0;
-            _RtpAudioPort.DefaultValue = 0;
-            _RtpEarlyMediaPort.DefaultValue = 0;
+			_SipPort.DefaultValue = Settings.DefaultSipPort;
+            _HttpPort.DefaultValue = Settings.DefaultHttpPort;
+            _RtpVideoPort.DefaultValue = Settings.DefaultRtpVideoPort;
+            _RtpAudioPort.DefaultValue = Settings.DefaultRtpAudioPort;
+            _RtpEarlyMediaPort.DefaultValue = Settings.DefaultRtpEarlyMediaPort;
             _UserName = new TextBox();
             _Password = new TextBox();
 

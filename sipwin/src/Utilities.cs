@@ -189,21 +189,21 @@ namespace sipwin
         public int GetRtpVideoPort()
         {
             if (RtpVideoPort == 0)
-                return 0;
+                return DefaultRtpVideoPort;
             return RtpVideoPort;
         }
 
         public int GetRtpAudioPort()
         {
             if (RtpAudioPort == 0)
-                return 0;
+                return DefaultRtpAudioPort;
             return RtpAudioPort;
         }
 
         public int GetRtpEarlyMediaPort()
         {
             if (RtpEarlyMediaPort == 0)
-                return 0;
+                return DefaultRtpEarlyMediaPort;
             return RtpEarlyMediaPort;
         }
 
