@@ -26,8 +26,8 @@ namespace sipwin
         #endregion
 
         #region Event declarations
-        public delegate void OnDelegate();
-        public event OnDelegate OnAccept;
+        public delegate void OnAcceptDelegate();
+        public event OnAcceptDelegate OnAccept;
 
         public delegate void OnSelectedSoundChangedDelegate(string soundName);
         public event OnSelectedSoundChangedDelegate OnSelectedSoundChanged;
