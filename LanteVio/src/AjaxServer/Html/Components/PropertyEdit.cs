@@ -17,9 +17,8 @@ namespace LanteVio.AjaxServer.Html.Components
 
         public PropertyEdit(bool readOnly)
         {
-            // Despite its name, this turns true once any field can be edited, and only then are Ok
-            // and Cancel added.
-            bool allDisabled = false;
+            // Turns true once any field can be edited, and only then are Ok and Cancel added.
+            bool anyEditable = false;
             _ReadOnly = readOnly;
             // One labelled row per public instance property of T, unless marked hidden.
             foreach (PropertyInfo property in typeof(T).GetProperties(BindingFlags.Instance | BindingFlags.GetProperty | BindingFlags.Public))
@@ -39,12 +38,12 @@ namespace LanteVio.AjaxServer.Html.Components
                 AddRow(l, element.WrappedElement);
 
                 if (element.EditAble && !element.Disabled)
-                    allDisabled = true;                
+                    anyEditable = true;                
             }
 
             if (!readOnly)
             {
-                if (allDisabled)
+                if (anyEditable)
                 {
                     _Ok = new Button() { Name = "ok", Text = "Ok" };
                     _Cancel = new Button() { Name = "cancel", Text = "Cancel" };
