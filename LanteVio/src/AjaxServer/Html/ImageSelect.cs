@@ -43,17 +43,17 @@ namespace LanteVio.AjaxServer.Html
             if (horizontal)
             {
                 List<Element> names = new List<Element>();
-                List<Element> images2 = new List<Element>();
+                List<Element> imageElements = new List<Element>();
                 foreach (KeyValuePair<Label, Image> pair in _Items)
                 {
                     names.Add(pair.Key);
-                    images2.Add(pair.Value);
+                    imageElements.Add(pair.Value);
                 }
                 if (showName)
                 {
                     AddRow(names.ToArray());
                 }
-                AddRow(images2.ToArray());
+                AddRow(imageElements.ToArray());
             }
             else
             {
