@@ -28,25 +28,25 @@ namespace LanteVio.Protocols.SIP
 
         public void Start()
         {
-            IPEndPoint localEndPoint = null;
+            IPEndPoint remoteEndPoint = null;
             while (true)
             {
                 // A failed receive or message is reported and the loop goes on with the next one.
                 try
                 {
-                    byte[] buffer = _Udp.Receive(ref localEndPoint);
+                    byte[] buffer = _Udp.Receive(ref remoteEndPoint);
 
                     SIPMessage message = SIPMessage.FromData(buffer);
                     if (message != null)
                     {
-                        _Handler.OnMessage(localEndPoint, _LocalEndPoint, message);
+                        _Handler.OnMessage(remoteEndPoint, _LocalEndPoint, message);
                     }
                     else if (OnInvalidPacket != null)
                     {
                         byte[] response = OnInvalidPacket(buffer);
                         if (response != null)
                         {
-                            _Udp.Send(response, response.Length, localEndPoint);
+                            _Udp.Send(response, response.Length, remoteEndPoint);
                         }
                     }
                 }
