@@ -75,24 +75,24 @@ namespace LanteVio.Protocols.SIP
             string hostpart = input.Substring(SIPSTART.Length);
             string[] parts = hostpart.Split('@');
             string userPart = null;
-            string[] hostpart2 = null;
+            string[] hostFields = null;
             if (parts.Length == 1)
             {
                 userPart = null;
-                hostpart2 = parts[0].Split(';');
+                hostFields = parts[0].Split(';');
             }
             if (parts.Length == 2)
             {
                 userPart = parts[0];
-                hostpart2 = parts[1].Split(';');
+                hostFields = parts[1].Split(';');
             }
 
-            if (hostpart2 == null || hostpart2.Length < 1)
+            if (hostFields == null || hostFields.Length < 1)
             {
                 return null;
             }
 
-            string[] hostport = hostpart2[0].Split(':');
+            string[] hostport = hostFields[0].Split(':');
             if (hostport.Length < 1)
             {
                 return null;
@@ -119,15 +119,15 @@ namespace LanteVio.Protocols.SIP
             }
 
             string hostappendix = "";
-            for (int i = 1; i < hostpart2.Length; ++i)
+            for (int i = 1; i < hostFields.Length; ++i)
             {
                 if (hostappendix == "")
                 {
-                    hostappendix = hostpart2[i];
+                    hostappendix = hostFields[i];
                 }
                 else
                 {
-                    hostappendix += ";" + hostpart2[i];
+                    hostappendix += ";" + hostFields[i];
                 }
             }
 
@@ -177,26 +177,26 @@ namespace LanteVio.Protocols.SIP
                 return new SIPAddress[0];
             }
 
-            const string CNONCESTART = "\"";
-            const string CNONCEEND = "\" ";
-            int cnonceStart = input.IndexOf(CNONCESTART);
-            if (cnonceStart == -1)
+            const string COUNTSTART = "\"";
+            const string COUNTEND = "\" ";
+            int countStart = input.IndexOf(COUNTSTART);
+            if (countStart == -1)
             {
                 return new SIPAddress[0];
             }
-            int cnonceEnd = input.IndexOf(CNONCEEND, cnonceStart + 1);
-            if (cnonceEnd == -1)
+            int countEnd = input.IndexOf(COUNTEND, countStart + 1);
+            if (countEnd == -1)
             {
                 return new SIPAddress[0];
             }
 
             int count;
-            if (!int.TryParse(input.Substring(cnonceStart + 1, cnonceEnd - cnonceStart - 1), out count))
+            if (!int.TryParse(input.Substring(countStart + 1, countEnd - countStart - 1), out count))
             {
                 return new SIPAddress[0];
             }
 
-            string[] elems = input.Substring(cnonceEnd + CNONCEEND.Length).Split(new string[]{" "}, StringSplitOptions.RemoveEmptyEntries);
+            string[] elems = input.Substring(countEnd + COUNTEND.Length).Split(new string[]{" "}, StringSplitOptions.RemoveEmptyEntries);
             if (elems.Length != count)
             {
                 return new SIPAddress[0];
