@@ -87,17 +87,17 @@ namespace LanteVio.Protocols.SIP
 
 			foreach (string tokenPart in parts)
 			{
-				string[] keyConvert = tokenPart.Split(new char[] { '=' }, 2);
-				if (keyConvert.Length == 2)
+				string[] keyValue = tokenPart.Split(new char[] { '=' }, 2);
+				if (keyValue.Length == 2)
 				{
 					// removes " marks from the begining and end.
-					string value = keyConvert[1];
+					string value = keyValue[1];
 					if (value.StartsWith("\"") && value.EndsWith("\""))
 					{
 						value = value.Substring(1, value.Length - 2);
 					}
 
-					switch (keyConvert[0])
+					switch (keyValue[0])
 					{
 						case "username":
 							request.UserName = value;
