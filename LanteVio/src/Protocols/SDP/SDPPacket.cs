@@ -172,12 +172,12 @@ namespace LanteVio.Protocols.SDP
             public List<string> Attributes { get; set; }
         }
 
-        public static SDPPacket Parse()
+        public static SDPPacket ExampleAudio()
         {
             return Parse("v=0\r\no=jdoe 890 890 IN IP4 192.168.2.20\r\ns=Talk\r\nc=IN IP4 192.168.2.20\r\nt=0 0\r\nm=audio 7078 RTP/AVP 0 8 101\r\na=rtpmap:0 PCMU/8000\r\na=rtpmap:8 PCMA/8000\r\na=rtpmap:101 telephone-event/8000\r\na=fmtp:101 0-11\r\nm=video 0 RTP/AVP 0\r\na=inactive\r\n");
         }
 
-        public static SDPPacket Parse2()
+        public static SDPPacket ExampleAudioVideo()
         {
             return Parse("v=0\r\no=sip 123456 654321 IN IP4 192.168.2.25\r\ns=A conversation\r\nc=IN IP4 192.168.2.25\r\nt=0 0\r\nm=audio 7078 RTP/AVP 0 8 101\r\na=rtpmap:0 PCMU/8000\r\na=rtpmap:8 PCMA/8000\r\na=rtpmap:101 telephone-event/8000\r\nm=video 9078 RTP/AVP 96\r\na=rtpmap:96 H264/90000\r\na=fmtp:96 packetization-mode=1; sprop-parameter-sets=Z0IAHqtAoPyA,aM44gA==\r\n");
         }
