@@ -99,7 +99,7 @@ namespace LanteVio
                 // which here means From and To, not the request line.
                 if (appendTransport && input.Contains("transport=") == false)
                 {
-                    return input = input + ";transport=TCP";
+                    return input + ";transport=TCP";
                 }
 
                 // Only the all-lowercase and all-uppercase spellings are swapped; mixed case such
@@ -122,7 +122,7 @@ namespace LanteVio
 
                 if (appendTransport && input.Contains("transport=") == false)
                 {
-                    return input = input + ";transport=UDP";
+                    return input + ";transport=UDP";
                 }
 
                 return input.Replace("transport=tcp", "transport=udp").Replace("transport=TCP", "transport=UDP");
@@ -419,15 +419,14 @@ namespace LanteVio
                             break;
                         }
 
-                        // The variable is named isResponse but is true for requests, which do not
-                        // start with the SIP version.
-                        bool isResponse = !message.CommandRaw.StartsWith("SIP");
+                        // Only a response starts with the SIP version; anything else is a request.
+                        bool isRequest = !message.CommandRaw.StartsWith("SIP");
                         if (message.Via != null)
                         {
                             int viaParamIndex = message.Via.IndexOf(";");
                             if (viaParamIndex != -1)
                             {
-                                if (isResponse)
+                                if (isRequest)
                                 {
                                     message.Via = "SIP/2.0/TCP " + LocalHostName + message.Via.Substring(viaParamIndex);
                                 }
@@ -436,7 +435,7 @@ namespace LanteVio
                                     message.Via = "SIP/2.0/TCP " + RemoteTcpEndPoint.Address.ToString() + message.Via.Substring(viaParamIndex);
                                 }
                             }
-                            if (isResponse)
+                            if (isRequest)
                             {
                                 message.Via = message.Via.Replace("rport=" + LocalUdpEndPoint.Port, "rport=" + LocalTcpEndPoint.Port);
                             }
