@@ -171,8 +171,8 @@ namespace LanteVio.Protocols.RFC3720
 			byte[] opcodeData3 = new byte[28];
 			Buffer.BlockCopy(bhs, 20, opcodeData3, 0, 28);
 
-			byte[] readTotalAHSLength = new byte[totalAHSLength * 4];
-			if (readTotalAHSLength.Length > 0) InvalidCommandException.Throw(!Read(stream, readTotalAHSLength));
+			byte[] additionalHeaderSegments = new byte[totalAHSLength * 4];
+			if (additionalHeaderSegments.Length > 0) InvalidCommandException.Throw(!Read(stream, additionalHeaderSegments));
 
 			byte[] dataSegment = new byte[dataSegmentLength];
 			if (dataSegment.Length > 0) {
