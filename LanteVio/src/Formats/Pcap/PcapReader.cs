@@ -50,12 +50,12 @@ namespace LanteVio.Formats.Pcap
                 uint timestampSeconds = ReadUInt32();
                 // The pcap field holds microseconds; dividing by 1000 turns it into milliseconds
                 // for the TimeSpan.
-                uint timestampMilliseconds = ReadUInt32();
+                uint timestampMicroseconds = ReadUInt32();
                 uint lenCaptured = ReadUInt32();
                 uint lenActual = ReadUInt32();
                 byte[] data = ReadBytes((int)lenCaptured);
                 PcapRecord record = new PcapRecord();
-                record.TimeStamp = UnixTime.Add(new TimeSpan(0, 0, 0, (int)timestampSeconds, (int)(timestampMilliseconds / 1000)));
+                record.TimeStamp = UnixTime.Add(new TimeSpan(0, 0, 0, (int)timestampSeconds, (int)(timestampMicroseconds / 1000)));
                 record.TotalLength = lenActual;
                 record.Data = data;
                 return record;
