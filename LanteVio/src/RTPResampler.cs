@@ -33,7 +33,7 @@ namespace LanteVio
                     buffer.Enqueue(0);
                 }                
                 IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-                int testIndex = 0;
+                int byteIndex = 0;
                 while (!_ShouldStop)
                 {
                     try
@@ -52,9 +52,9 @@ namespace LanteVio
                             // In stereo mode each 4-byte frame keeps only bytes 2 and 3, the
                             // second channel's 16-bit sample; the counter persists across packets
                             // so frames split between packets stay aligned.
-                            if (convertStereoToMono == false || testIndex % 4 == 2 || testIndex % 4 == 3)
+                            if (convertStereoToMono == false || byteIndex % 4 == 2 || byteIndex % 4 == 3)
                                 buffer.Enqueue(sample);
-                            testIndex++;
+                            byteIndex++;
                         }
                         // Each output sample needs two bytes, so 320 buffered bytes make one
                         // 160-sample packet.
@@ -74,8 +74,8 @@ namespace LanteVio
                             toSendPacket.Data = toSend;
                             toSendPacket.Marker = false;
                             toSendPacket.Payload = RTPPacket.PayloadType.PCMU;
-                            byte[] send2 = toSendPacket.ToByte();
-                            _Client.Send(send2, send2.Length, remoteEndPoint);
+                            byte[] raw = toSendPacket.ToByte();
+                            _Client.Send(raw, raw.Length, remoteEndPoint);
                             sequenceNumberOut++;
                             timeStampOut += samplesPerPacket;
                         }
