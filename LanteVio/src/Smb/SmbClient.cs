@@ -54,43 +54,43 @@ namespace LanteVio.Smb
 			ret.Shares = new List<SmbShareInfo>();
 			ret.Login = login;
 
-			Dictionary<string, string> organized = Text.GetProperties(stderr);
-			String linedOrganized;
-			if (organized.TryGetValue("OS", out linedOrganized))
-				ret.OS = linedOrganized;
+			Dictionary<string, string> properties = Text.GetProperties(stderr);
+			String value;
+			if (properties.TryGetValue("OS", out value))
+				ret.OS = value;
 
-			if (organized.TryGetValue("Domain", out linedOrganized))
-				ret.Domain = linedOrganized;
+			if (properties.TryGetValue("Domain", out value))
+				ret.Domain = value;
 
-			if (organized.TryGetValue("Server", out linedOrganized))
-				ret.Name = linedOrganized;
+			if (properties.TryGetValue("Server", out value))
+				ret.Name = value;
 
 			string[] lines = output.Split('\n');
 			for (int i = 0; i < lines.Length; i++)
 			{
 				// Only lines with exactly three pipe-separated fields are used. For example,
 				// "Disk|Public|Files" becomes a Disk share named Public.
-				string[] l = lines[i].Split('|');
-				if (l.Length != 3)
+				string[] fields = lines[i].Split('|');
+				if (fields.Length != 3)
 					continue;
 
-				if (SmbClient.SmbShareInfo.GetShareType(l[0]) != SmbClient.SmbShareInfo.ShareType.Unknown)
+				if (SmbClient.SmbShareInfo.GetShareType(fields[0]) != SmbClient.SmbShareInfo.ShareType.Unknown)
 				{
 					ret.Shares.Add(new SmbShareInfo()
 					{
-						Type = SmbClient.SmbShareInfo.GetShareType(l[0]),
-						Name = l[1],
-						Description = l[2]
+						Type = SmbClient.SmbShareInfo.GetShareType(fields[0]),
+						Name = fields[1],
+						Description = fields[2]
 					});
 				}
 				else
 				{
-					if (l[0] == "Workgroup")
-						ret.Workgroup = l[1];
+					if (fields[0] == "Workgroup")
+						ret.Workgroup = fields[1];
 
 					// A "Server" line overrides the name already read from stderr.
-					if (l[0] == "Server")
-						ret.Name = l[1];
+					if (fields[0] == "Server")
+						ret.Name = fields[1];
 				}
 			}
 
@@ -131,20 +131,20 @@ namespace LanteVio.Smb
 					nextLine = nextLine.Remove(0, "getting file ".Length);
 
 					// Pop returns the words from the end of the line backwards.
-					Stack<String> lines = new Stack<String>(nextLine.Split(new String[] { " " }, StringSplitOptions.None));
+					Stack<String> words = new Stack<String>(nextLine.Split(new String[] { " " }, StringSplitOptions.None));
 
 					string name;
-					DequeuNext(lines);
+					DequeuNext(words);
 
-					DequeuNext(lines);
-					DequeuNext(lines);
-					DequeuNext(lines);
-					DequeuNext(lines);
+					DequeuNext(words);
+					DequeuNext(words);
+					DequeuNext(words);
+					DequeuNext(words);
 
 					// After four markers are set aside, the remaining count must be even and at
 					// least 2. Half of it, read from the end, forms the name. For example, 6 words
 					// left gives a one-word name.
-					int pathParts = lines.Count - 4;
+					int pathParts = words.Count - 4;
 					if (pathParts < 2 || pathParts % 2 != 0)
 						continue;
 
@@ -153,19 +153,19 @@ namespace LanteVio.Smb
 					for (int j = 0; j < pathParts; j++)
 					{
 						if (string.IsNullOrEmpty(name))
-							name = lines.Pop();
+							name = words.Pop();
 						else
-							name = lines.Pop() + " " + name;
+							name = words.Pop() + " " + name;
 					}
 
-					if (lines.Pop() != "as")
+					if (words.Pop() != "as")
 						continue;
 
 					// long.Parse throws FormatException if this word is not a number.
-					long dataLength = long.Parse(lines.Pop());
-					if (lines.Pop() != "size")
+					long dataLength = long.Parse(words.Pop());
+					if (words.Pop() != "size")
 						continue;
-					if (lines.Pop() != "of")
+					if (words.Pop() != "of")
 						continue;
 
 					Console.WriteLine(name);
@@ -206,7 +206,7 @@ namespace LanteVio.Smb
 			using Process p = ApplicationStream.Run("smbclient", arguments);
 			StreamReader reader = p.StandardOutput;
 
-			bool mainRead = true;
+			bool firstLine = true;
 			// A blank line sets this to null, so the next non-empty line is read as a directory
 			// header in recursive listings.
 			string currentDir = @"\"; // root of the share;
@@ -219,7 +219,7 @@ namespace LanteVio.Smb
 
 				// Only the first output line is checked for connection errors; an anonymous login
 				// notice before it is skipped.
-				if (mainRead)
+				if (firstLine)
 				{
 					if (nextLine == "tree connect failed: NT_STATUS_ACCESS_DENIED")
 						throw new SmbAccessDeniedException();
@@ -230,7 +230,7 @@ namespace LanteVio.Smb
 					if (nextLine == "Anonymous login successful")
 						continue;
 
-					mainRead = false;
+					firstLine = false;
 				}
 				if (nextLine == "")
 				{
@@ -252,16 +252,16 @@ namespace LanteVio.Smb
 					// Fields are read from the end of the line. For example, "  a.txt  A  1024
 					// Mon Jan  5 10:00:00 2015" gives year 2015, time 10:00:00, day 5, month Jan,
 					// size 1024, properties A and name a.txt.
-					Stack<String> lines = new Stack<String>(nextLine.Split(new String[] { " " }, StringSplitOptions.None));
+					Stack<String> words = new Stack<String>(nextLine.Split(new String[] { " " }, StringSplitOptions.None));
 
 					String year, time, day, month, weekDay, dataSize, properties;
-					year = DequeuNext(lines);
-					time = DequeuNext(lines);
-					day = DequeuNext(lines);
-					month = DequeuNext(lines);
-					weekDay = DequeuNext(lines);
-					dataSize = DequeuNext(lines);
-					properties = DequeuNext(lines);
+					year = DequeuNext(words);
+					time = DequeuNext(words);
+					day = DequeuNext(words);
+					month = DequeuNext(words);
+					weekDay = DequeuNext(words);
+					dataSize = DequeuNext(words);
+					properties = DequeuNext(words);
 
 					// The day is padded so "5" becomes "05" and matches "dd". ParseExact throws
 					// FormatException on any other layout.
@@ -273,17 +273,17 @@ namespace LanteVio.Smb
 					totalCount++;
 
 					String name = "";
-					bool get = false;
+					bool nameStarted = false;
 					// The first two split parts of the line are never part of the name. With a
 					// two-space indent these are empty. Empty words after the name are skipped,
 					// while inner ones keep their spaces.
-					while (lines.Count > 2)
+					while (words.Count > 2)
 					{
-						String next = lines.Pop();
+						String next = words.Pop();
 						if (next != "")
-							get = true;
+							nameStarted = true;
 
-						if (get)
+						if (nameStarted)
 						{
 							if (name == "")
 								name = next;
@@ -301,16 +301,16 @@ namespace LanteVio.Smb
 
 		private static string BuildLoginString(SmbLogin login, bool list)
 		{
-			string stringSplit = "'";
+			string quote = "'";
 			string shareSplit = "\\";
 			// Uses anonymous login (-N) unless both user name and password are set.
-			string userNamePassword = string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password) ? "-N" : string.Format("-U {0}{1}%{2}{0}", stringSplit, EscapeSingleQuoted(login.UserName), EscapeSingleQuoted(login.Password));
+			string userNamePassword = string.IsNullOrEmpty(login.UserName) || string.IsNullOrEmpty(login.Password) ? "-N" : string.Format("-U {0}{1}%{2}{0}", quote, EscapeSingleQuoted(login.UserName), EscapeSingleQuoted(login.Password));
 			string hostAndShare;
 
 			if (!string.IsNullOrEmpty(login.Share))
-				hostAndShare = string.Format("{0}{1}{1}{2}{1}{3}{1}{0}", stringSplit, shareSplit, EscapeSingleQuoted(login.HostName), EscapeSingleQuoted(login.Share));
+				hostAndShare = string.Format("{0}{1}{1}{2}{1}{3}{1}{0}", quote, shareSplit, EscapeSingleQuoted(login.HostName), EscapeSingleQuoted(login.Share));
 			else
-				hostAndShare = string.Format("{0}{1}{1}{2}{0}", stringSplit, shareSplit, EscapeSingleQuoted(login.HostName));
+				hostAndShare = string.Format("{0}{1}{1}{2}{0}", quote, shareSplit, EscapeSingleQuoted(login.HostName));
 
 			return string.Format(((list) ? "-L " : "")+"{0} {1}", hostAndShare, userNamePassword);
 		}
