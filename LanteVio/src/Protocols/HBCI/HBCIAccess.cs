@@ -55,10 +55,10 @@ namespace LanteVio.Protocols.HBCI
 					// An address-less WebProxy sends the request without a proxy.
 					req.Proxy = new WebProxy();
 
-					Encoding ce = Encoding.GetEncoding("iso-8859-1");
+					Encoding encoding = Encoding.GetEncoding("iso-8859-1");
 					// The message is encoded as ISO-8859-1 and then Base64. The response is
 					// decoded in reverse.
-					byte[] buffer = ce.GetBytes(System.Convert.ToBase64String(ce.GetBytes(input)));
+					byte[] buffer = encoding.GetBytes(System.Convert.ToBase64String(encoding.GetBytes(input)));
 
 					req.ContentLength = buffer.Length;
 					req.ContentType = "text/html;charset=ISO-8859-1";
@@ -70,7 +70,7 @@ namespace LanteVio.Protocols.HBCI
 
 					using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
 					using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
-						return ce.GetString(System.Convert.FromBase64String(sr.ReadToEnd()));
+						return encoding.GetString(System.Convert.FromBase64String(sr.ReadToEnd()));
 				});
 		}
 
@@ -127,13 +127,12 @@ namespace LanteVio.Protocols.HBCI
 
 			while (true)
 			{
-				String target = "HKKAZ:3:5+" + ktoId + "::280:" + _Blz + "+N";
+				String request = "HKKAZ:3:5+" + ktoId + "::280:" + _Blz + "+N";
 				if (!String.IsNullOrEmpty(nextPoint))
-					target += "++++" + nextPoint;
-				target += "'";
+					request += "++++" + nextPoint;
+				request += "'";
 
-				String ret = ExchangeSigned(target, 4);
-				HBCIParser parser = new HBCIParser(ret);
+				HBCIParser parser = new HBCIParser(ExchangeSigned(request, 4));
 				nextPoint = GetElement("HIRMS", "3040", 3, parser.Segments);
 
 				String answer = GetElement("HIKAZ", 0, 0, parser.Segments);
@@ -150,7 +149,7 @@ namespace LanteVio.Protocols.HBCI
 		public void LogOut()
 		{
 			String logOut = "HKEND:3:1+" + _KeyID + "'";
-			String ret = ExchangeSigned(logOut, 4);
+			ExchangeSigned(logOut, 4);
 		}
 
 		public void SyncKey()
@@ -163,9 +162,7 @@ namespace LanteVio.Protocols.HBCI
 			syncKey = syncKey.Replace("[BPV]", _BpdVersion).Replace("[UPV]", _UpdVersion);
 
 			// The content segments are numbered 3 to 5, so the signature end is 6.
-			String ret = ExchangeSigned(syncKey, 6);
-
-			HBCIParser parser = new HBCIParser(ret);
+			HBCIParser parser = new HBCIParser(ExchangeSigned(syncKey, 6));
 			String nBPV = GetElement("HIBPA", 0, 0, parser.Segments);
 			String nUPV = GetElement("HIUPA", 1, 0, parser.Segments);
 			String nSyncedKeyId = GetElement("HISYN", 0, 0, parser.Segments);

@@ -102,8 +102,7 @@ namespace LanteVio.Protocols.HBCI
 		{
 			if (_CurrentGroups != null && _CurrentGroups.Count > 0)
 			{
-				var s = Segment.FromGroups(_CurrentGroups);
-				_Segments.Add(s);
+				_Segments.Add(Segment.FromGroups(_CurrentGroups));
 			}
 
 			_CurrentGroups = new List<DataElementGroup>();

@@ -97,11 +97,11 @@ namespace LanteVio.Protocols.HBCI
             // Reset first so that a rejected ":61:" leaves no transfer for a later ":86:" to
             // complete.
             _CurrentTransfer = null;
-            int year, month, day, v1, v2;
+            int year, month, day, entryMonth, entryDay;
             // YYMMDD, then the optional entry date MMDD, whose two digit pairs are parsed but
             // never used.
             int dateLength = position.Length > 6 && char.IsDigit(position[6]) ? 10 : 6;
-            if (position.Length >= dateLength && int.TryParse(position.Substring(0, 2), out year) && int.TryParse(position.Substring(2, 2), out month) && int.TryParse(position.Substring(4, 2), out day) && (dateLength == 6 || (int.TryParse(position.Substring(6, 2), out v1) && int.TryParse(position.Substring(8, 2), out v2))))
+            if (position.Length >= dateLength && int.TryParse(position.Substring(0, 2), out year) && int.TryParse(position.Substring(2, 2), out month) && int.TryParse(position.Substring(4, 2), out day) && (dateLength == 6 || (int.TryParse(position.Substring(6, 2), out entryMonth) && int.TryParse(position.Substring(8, 2), out entryDay))))
             {
                 bool income, revoke;
                 string remaining;
@@ -114,15 +114,15 @@ namespace LanteVio.Protocols.HBCI
 
                 // The amount ends at the first 'N'. It follows the optional funds code letter: both
                 // "R123,45NTRF" and "123,45NTRF" give "123,45".
-                int next = remaining.IndexOf("N");
-                if (remaining.Length >= 5 && next != -1)
+                int amountEnd = remaining.IndexOf("N");
+                if (remaining.Length >= 5 && amountEnd != -1)
                 {
                     _CurrentTransfer = new Transfer();
                     // The two-digit year is always mapped into 2000–2099.
                     _CurrentTransfer.Date = new DateTime(year + 2000, month, day);
                     int start = char.IsDigit(remaining[0]) ? 0 : 1;
                     // MT940 always writes a decimal comma, whatever the reader's culture.
-                    _CurrentTransfer.Value = float.Parse(remaining.Substring(start, next - start), CultureInfo.GetCultureInfo("de-DE"));
+                    _CurrentTransfer.Value = float.Parse(remaining.Substring(start, amountEnd - start), CultureInfo.GetCultureInfo("de-DE"));
                     if (!income)
                         _CurrentTransfer.Value = -_CurrentTransfer.Value;
                 }
