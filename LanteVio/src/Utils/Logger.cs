@@ -83,19 +83,19 @@ namespace LanteVio.Utils
 
         public void Clear()
         {
-            List<LogEntry> temp;
+            List<LogEntry> removed;
             lock (_Entries)
             {
                 // Entries are copied under the lock so EntryRemoved handlers run without holding
                 // it.
-                temp = new List<LogEntry>(_Entries);
+                removed = new List<LogEntry>(_Entries);
                 _Entries.Clear();
             }
             lock (_Values)
             {
                 _Values.Clear();
             }
-            foreach (LogEntry old in temp)
+            foreach (LogEntry old in removed)
             {
                 EntryRemoved?.Invoke(old);
             }
@@ -191,9 +191,9 @@ namespace LanteVio.Utils
             Log(status, LogType.Status);
         }
 
-        public void LogError(string status)
+        public void LogError(string error)
         {
-            Log(status, LogType.Error);
+            Log(error, LogType.Error);
         }
 
         public void LogInfo(string info)
