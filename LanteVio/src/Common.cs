@@ -107,21 +107,21 @@ namespace LanteVio
 
         public static byte[] ConvertHexString(string hex)
         {
-            List<byte> l = new List<byte>();
-            Queue<char> Queue = new Queue<char>();
+            List<byte> bytes = new List<byte>();
+            Queue<char> digits = new Queue<char>();
             foreach (char c in hex)
             {
                 if (c != ' ')
-                    Queue.Enqueue(c);
+                    digits.Enqueue(c);
             }
 
             // Spaces are ignored and digits are paired in order. A trailing odd digit is silently
             // dropped.
-            while (Queue.Count >= 2)
+            while (digits.Count >= 2)
             {
-                l.Add(GetHexByte("" + Queue.Dequeue() + Queue.Dequeue()));
+                bytes.Add(GetHexByte("" + digits.Dequeue() + digits.Dequeue()));
             }
-            return l.ToArray();
+            return bytes.ToArray();
         }
 
         public static byte GetHexByte(string hex)
@@ -172,19 +172,19 @@ namespace LanteVio
             if (range != null)
             {
                 int last = -1;
-                bool range2 = false;
+                bool inRun = false;
                 foreach (int i in range)
                 {
                     // The ret check stops a leading 0 from counting as a follow-on of the initial
                     // last value of -1.
                     if (i == last + 1 && ret != "")
-                        range2 = true;
+                        inRun = true;
                     else
                     {
-                        if (range2)
+                        if (inRun)
                         {
                             ret += "-" + last;
-                            range2 = false;
+                            inRun = false;
                         }
                         if (ret != "")
                             ret += ",";
@@ -192,10 +192,10 @@ namespace LanteVio
                     }
                     last = i;
                 }
-                if (range2)
+                if (inRun)
                 {
                     ret += "-" + last;
-                    range2 = false;
+                    inRun = false;
                 }
             }
             return ret;
