@@ -23,7 +23,7 @@ public static class VLC
 	/// </summary>
 	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern IntPtr libvlc_media_new_location(IntPtr instance,byte[] psz_mrl);
 	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern IntPtr libvlc_media_new_path(IntPtr instance,byte[] path);
-	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern void libvlc_media_add_option(IntPtr media,byte[] path);
+	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern void libvlc_media_add_option(IntPtr media,byte[] option);
 	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern void libvlc_media_release(IntPtr media);
 	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern IntPtr libvlc_media_player_new_from_media(IntPtr media);
 	[DllImport ("libvlc",CallingConvention=CallingConvention.Cdecl)] public static extern void libvlc_media_player_release(IntPtr player);
