@@ -13,7 +13,7 @@ namespace LanteVio.Protocols.DHCP
         private NetworkType _NetworkType;
         private byte _NetworkAddressLength;
         private byte _Hops;
-        private uint _ClientID;
+        private uint _TransactionID;
         private ushort _Time;
         private bool _HasValidIP;
         private IPAddress _ClientIP;
@@ -37,7 +37,7 @@ namespace LanteVio.Protocols.DHCP
             _NetworkType = (NetworkType)buffer[1];
             _NetworkAddressLength = buffer[2];
             _Hops = buffer[3];
-            _ClientID = ((uint)buffer[7]) << 24 | ((uint)buffer[6]) << 16 | ((uint)buffer[5]) << 8 | buffer[4];
+            _TransactionID = ((uint)buffer[7]) << 24 | ((uint)buffer[6]) << 16 | ((uint)buffer[5]) << 8 | buffer[4];
             _Time = (ushort)(buffer[8] << 8 | buffer[9]);
             _HasValidIP = (buffer[10] & 0x1) == 0x1;
             _ClientIP = new IPAddress(new byte[] { buffer[12], buffer[13], buffer[14], buffer[15] });
